@@ -244,7 +244,7 @@ public class CalendarSpace : UserControl, ISpace
 
     private List<DateTime> MonthCells(DateTime anchor)
     {
-        var start = Cal.RangeForMonth(anchor).from;
+        var start = Cal.RangeForMonth(anchor).Start;
         return Enumerable.Range(0, 42).Select(i => start.AddDays(i)).ToList();
     }
 

@@ -914,7 +914,7 @@ public class MainWindow : Window
                 _ => _mailSpace ??= new MailSpace(),
             };
             if (!ReferenceEquals(_workspaceHost.Content, control)) _workspaceHost.Content = control;
-            ((control as ISpace)?.Refresh());
+            (control as ISpace)?.Refresh();
         }
         catch (Exception ex)
         {

@@ -1,0 +1,6 @@
+namespace RenteMex.Calls;
+
+public static class CallAnnounce
+{
+    public static string OutgoingCalling() => throw new NotImplementedException();
+}

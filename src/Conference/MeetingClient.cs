@@ -1,0 +1,5 @@
+namespace RenteMex.Conference;
+
+public static class MeetingClient
+{
+}
