@@ -1,7 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
 using RenteMex.Linux.Updates;
-using Xunit;
 
 namespace RenteMex.Tests;
 
@@ -16,7 +13,7 @@ public sealed class UpdatesTests : IAsyncLifetime
         File.WriteAllBytes(Path.Combine(_dir, "rentemex-linux-1.2.0.run"), _payload);
         File.WriteAllText(Path.Combine(_dir, "rentemex-linux-1.2.0.run.notes.txt"), "Faster sync.");
         File.WriteAllBytes(Path.Combine(_dir, "rentemex-linux-1.1.0.run"), [1, 2, 3]);
-        var port = FreePort();
+        var port = TestNode.FreePort();
         _node = SeltaniaNode.NodeServer.Build(["--port", port.ToString(), "--releases", _dir]);
         await _node.StartAsync();
         Environment.SetEnvironmentVariable("RENTEMEX_UPDATES", $"http://127.0.0.1:{port}");
@@ -27,15 +24,6 @@ public sealed class UpdatesTests : IAsyncLifetime
         if (_node is not null) await _node.DisposeAsync();
         Environment.SetEnvironmentVariable("RENTEMEX_UPDATES", null);
         Directory.Delete(_dir, true);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     [Fact]
@@ -58,7 +46,7 @@ public sealed class UpdatesTests : IAsyncLifetime
     [Fact]
     public async Task UnreachableChannelIsNotAvailable()
     {
-        Environment.SetEnvironmentVariable("RENTEMEX_UPDATES", $"http://127.0.0.1:{FreePort()}");
+        Environment.SetEnvironmentVariable("RENTEMEX_UPDATES", $"http://127.0.0.1:{TestNode.FreePort()}");
         var check = await new DesktopReleaseChannel().CheckAsync("linux", "1.0.0");
         Assert.Equal(DesktopUpdateCheckResult.Unreachable, check.Result);
         Assert.Null(check.Offer);
