@@ -2,5 +2,6 @@ namespace RenteMex.Calls;
 
 public static class CallAnnounce
 {
-    public static string OutgoingCalling() => throw new NotImplementedException();
+    /// <summary>The caller's status while the other side rings.</summary>
+    public static string OutgoingCalling() => "Calling…";
 }

@@ -618,7 +618,7 @@ public class CalendarSpace : UserControl, ISpace
     {
         // Reminders are only checked while this view is visible. A tick that lands while the
         // calendar is hidden is dropped, not queued.
-        if (!IsVisible) return;
+        if (!IsVisible || VisualRoot is null) return;
         var s = S;
         if (s == null) return;
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -480,14 +480,18 @@ public class EventWindow : Window
             // meeting it is "updated" if one already existed, otherwise "sending".
             ev.InvitationState = !meeting ? (attendees.Count > 0 ? "sent" : "draft") : (_existing?.Meeting != null ? "updated" : "sending");
             ev.Status = "confirmed";
-            // Whether the event already has a meeting decides between a new meeting and an update.
-            // Turning the option off cancels the meeting. Only the plain path stores the event
-            // here directly.
-            if (meeting && ev.Meeting == null)
-                await _s.ProvisionCalendarMeetingAsync(ev, false);
-            else if (meeting && ev.Meeting != null)
-                await _s.ProvisionCalendarMeetingAsync(ev, true);
-            else if (!meeting && ev.Meeting != null)   // toggled off — cancel the live meeting
+            // Whether the event already has a meeting decides between a new meeting and an update;
+            // either way the meeting carries the options (on a new CalendarMeeting, as the clone
+            // shares the stored one). Turning the option off cancels the meeting. A plain event
+            // keeps the other link. Only the plain path stores the event here directly.
+            if (!meeting) ev.MeetingUrl = string.IsNullOrWhiteSpace(_otherLink.Text) ? null : _otherLink.Text.Trim();
+            if (meeting)
+            {
+                bool update = ev.Meeting != null;
+                ev.Meeting = new CalendarMeeting { RoomId = ev.Meeting?.RoomId ?? "", JoinUrl = ev.Meeting?.JoinUrl, Settings = new CalendarMeetingSettings { Lobby = _lobby.IsChecked == true, AutoAdmitVerified = _autoAdmit.IsChecked == true, AllowGuestScreenShare = _guestShare.IsChecked == true } };
+                await _s.ProvisionCalendarMeetingAsync(ev, update);
+            }
+            else if (ev.Meeting != null)   // toggled off — cancel the live meeting
                 await _s.CancelCalendarMeetingAsync(ev);
             else
                 _s.UpsertCalendar(ev);

@@ -459,6 +459,7 @@ public class MailSpace : UserControl, ISpace
             }
             rows.Add(new Row { Conv = c });
         }
+        rows.AddRange(drafts.Select(d => new Row { Draft = d }));
         _rows = rows;
         _listCount.Text = $"{convs.Count} items";
         // In screenshot mode every render re-pins the first visible thread, overriding any user

@@ -14,7 +14,7 @@ public class AccountTests
     [AvaloniaFact]
     public void MainWindowStartsOnTheWelcomeView()
     {
-        TestNode.UseFreshHome();
+        TestNode.ResetAppHub();
         var window = new MainWindow();
         window.Show();
         Dispatcher.UIThread.RunJobs();

@@ -50,6 +50,22 @@ public static class TestNode
         return home;
     }
 
+    /// <summary>Leaves the app's shared hub (State.Hub) empty on a fresh vault root.</summary>
+    public static void ResetAppHub()
+    {
+        UseFreshHome();
+        foreach (var account in RenteMex.Linux.State.Hub.Accounts.ToList()) RenteMex.Linux.State.Hub.Remove(account.AccountId);
+    }
+
+    /// <summary>Signs a new mesh mailbox into the app's shared hub, as the welcome view does.</summary>
+    public static async Task<MailSession> SignInAppAsync()
+    {
+        ResetAppHub();
+        await RenteMex.Linux.State.Hub.CreateMeshAsync(SeltaniaCrypto.GenerateRecoveryWords(), "u" + Guid.NewGuid().ToString("N")[..10], "Tester", "");
+        RenteMex.Linux.State.Hub.Active!.StopPump();
+        return RenteMex.Linux.State.Hub.Active;
+    }
+
     /// <summary>A new mesh mailbox on the stand-in with its pump stopped, so only the test syncs.</summary>
     public static async Task<MailSession> NewMailboxAsync(string? words = null)
     {

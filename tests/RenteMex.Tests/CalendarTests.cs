@@ -1,0 +1,201 @@
+using System.Net;
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using RenteMex.Calendar;
+using RenteMex.Linux.Views;
+using RenteMex.Session;
+using RenteMex.Vault;
+
+namespace RenteMex.Tests;
+
+public sealed class CalendarTests
+{
+    private static readonly HttpClient Http = new();
+
+    public CalendarTests() => TestNode.UseFreshHome();
+
+    private static long Utc(int y, int mo, int d, int h = 0, int mi = 0) => new DateTimeOffset(y, mo, d, h, mi, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
+
+    private static CalendarEvent Event(string title, long start) =>
+        new() { Id = "evt_" + Guid.NewGuid().ToString("N")[..16], Title = title, StartMs = start, EndMs = start + 3_600_000, SourceEventId = title + "@seltania.com" };
+
+    [AvaloniaFact]
+    public async Task EventIsUpsertedAndDeleted()
+    {
+        var s = await TestNode.NewMailboxAsync();
+        var ev = Event("Dentist", Utc(2026, 5, 4, 9));
+        s.UpsertCalendar(ev);
+        s.UpsertCalendar(new CalendarEvent { Id = ev.Id, Title = "Dentist, moved", StartMs = ev.StartMs });
+        Assert.Equal("Dentist, moved", Assert.Single(s.Store.CalendarEvents).Title);
+        s.DeleteCalendar(ev.Id);
+        Assert.Empty(s.Store.CalendarEvents);
+    }
+
+    [AvaloniaFact]
+    public async Task MeetingIsProvisionedUpdatedAndCancelled()
+    {
+        var s = await TestNode.NewMailboxAsync();
+        var ev = Event("Review", Utc(2026, 5, 4, 9));
+        ev.Meeting = new CalendarMeeting { Settings = new CalendarMeetingSettings { Lobby = true } };
+        await s.ProvisionCalendarMeetingAsync(ev, false);
+        var page = await Http.GetStringAsync(ev.Meeting!.JoinUrl);
+        Assert.Equal(ev.Meeting.JoinUrl, Assert.Single(s.Store.CalendarEvents).MeetingUrl);
+        Assert.Contains("Waiting room: on", page);
+        Assert.Contains("Guests can share screens: off", page);
+
+        var room = ev.Meeting.RoomId;
+        ev.Meeting.Settings = new CalendarMeetingSettings { AllowGuestScreenShare = true };
+        await s.ProvisionCalendarMeetingAsync(ev, true);
+        Assert.Equal(room, ev.Meeting.RoomId);
+        page = await Http.GetStringAsync(ev.Meeting.JoinUrl);
+        Assert.Contains("Waiting room: off", page);
+        Assert.Contains("Guests can share screens: on", page);
+
+        var url = ev.Meeting.JoinUrl;
+        await s.CancelCalendarMeetingAsync(ev);
+        Assert.Equal(HttpStatusCode.Gone, (await Http.GetAsync(url)).StatusCode);
+        var stored = Assert.Single(s.Store.CalendarEvents);
+        Assert.Null(stored.Meeting);
+        Assert.Null(stored.MeetingUrl);
+    }
+
+    [AvaloniaFact]
+    public async Task InvitationIsAnsweredAcrossMailboxes()
+    {
+        var a = await TestNode.NewMailboxAsync();
+        var b = await TestNode.NewMailboxAsync();
+        var ev = Event("Planning", Utc(2026, 5, 4, 9));
+        ev.Organizer = a.Address;
+        ev.Attendees.Add(new CalendarAttendee { Email = b.Address, Name = "B" });
+        a.UpsertCalendar(ev);
+        await a.CatchUpAsync();
+        await b.CatchUpAsync();
+        var copy = Assert.Single(b.Store.CalendarEvents);
+        Assert.Equal(("Planning", a.Address, "received", "needs-action"), (copy.Title, copy.Organizer, copy.InvitationState, copy.RsvpStatus));
+
+        await b.RsvpCalendarAsync(copy, "accepted");
+        await a.CatchUpAsync();
+        Assert.Equal("accepted", a.Store.CalendarEvents.Single().Attendees.Single().Status);
+
+        // A repeat updates B's copy and keeps the reply; an agenda reply goes out at B's next sync.
+        ev.Title = "Planning, room 2";
+        a.UpsertCalendar(ev);
+        await a.CatchUpAsync();
+        await b.CatchUpAsync();
+        copy = Assert.Single(b.Store.CalendarEvents);
+        Assert.Equal(("Planning, room 2", "accepted"), (copy.Title, copy.RsvpStatus));
+        copy.RsvpStatus = "tentative";
+        b.UpsertCalendar(copy);
+        await b.CatchUpAsync();
+        await a.CatchUpAsync();
+        Assert.Equal("tentative", a.Store.CalendarEvents.Single().Attendees.Single().Status);
+    }
+
+    [Fact]
+    public void IcsRoundTripKeepsTheEvents()
+    {
+        var day = new DateTimeOffset(new DateTime(2026, 3, 10)).ToUnixTimeMilliseconds();
+        var allDay = Event("Holiday", day);
+        allDay.AllDay = true;
+        allDay.EndMs = new DateTimeOffset(new DateTime(2026, 3, 11)).ToUnixTimeMilliseconds();
+        var series = Event("Weekly sync; with a title long enough to be folded, and a comma, more than 75 octets", Utc(2026, 3, 10, 13));
+        series.Timezone = "America/New_York";
+        series.Recurrence = "weekly";
+        series.RecurrenceUntil = "2026-06-30T13:00:00.000Z";
+        series.Location = "Room 4";
+        series.Notes = "Agenda:\nback\\slash";
+        series.Organizer = "ada@mail.example";
+        series.Attendees.Add(new CalendarAttendee { Email = "bo@seltania.com", Name = "Bo, Jr.", Status = "accepted" });
+        series.Attendees.Add(new CalendarAttendee { Email = "cy@seltania.com", Name = "Cy", Status = "tentative" });
+        var utc = Event("Call", Utc(2026, 4, 1, 15, 30));
+
+        var text = Ics.Build([allDay, series, utc], "Mine");
+        Assert.Contains("DTSTART;VALUE=DATE:20260310", text);
+        Assert.Contains("DTSTART;TZID=America/New_York:20260310T090000", text);
+        Assert.Contains("\r\n ", text);
+        var back = Ics.Parse(text, "personal").ToList();
+        string Fields(CalendarEvent e) => string.Join("|", e.SourceEventId, e.Title, e.StartMs, e.EndMs, e.AllDay, e.Timezone, e.Recurrence,
+            e.RecurrenceUntil, e.Location, e.Notes, e.Organizer, string.Join(",", e.Attendees.Select(a => a.Email + "/" + a.Name + "/" + a.Status)));
+        Assert.Equal(new[] { allDay, series, utc }.Select(Fields), back.Select(Fields));
+        Assert.All(back, e => Assert.Matches("^evt_[0-9a-f]{16}$", e.Id));
+    }
+
+    [Fact]
+    public void CalendarMathFollowsTheZoneAcrossDst()
+    {
+        Assert.Equal(Utc(2026, 3, 7, 14), CalendarMath.WallTimeToUtcMs(new DateTime(2026, 3, 7, 9, 0, 0), "America/New_York"));
+        Assert.Equal(Utc(2026, 3, 8, 13), CalendarMath.WallTimeToUtcMs(new DateTime(2026, 3, 8, 9, 0, 0), "America/New_York"));
+        var wall = new DateTime(2026, 3, 8, 9, 0, 0);
+        Assert.Equal(new DateTimeOffset(wall).ToUnixTimeMilliseconds(), CalendarMath.WallTimeToUtcMs(wall, "Nowhere/Unknown"));
+
+        Assert.Null(CalendarMath.RecurrenceUntilMs(new CalendarEvent()));
+        Assert.Null(CalendarMath.RecurrenceUntilMs(new CalendarEvent { RecurrenceUntil = "soon" }));
+        Assert.Equal(Utc(2026, 3, 31), CalendarMath.RecurrenceUntilMs(new CalendarEvent { RecurrenceUntil = "2026-03-31T00:00:00" }));
+        Assert.Equal(Utc(2026, 3, 31), CalendarMath.RecurrenceUntilMs(new CalendarEvent { RecurrenceUntil = "2026-03-31T02:00:00+02:00" }));
+    }
+
+    [Fact]
+    public void SeriesScopesSplitTheSeries()
+    {
+        var series = Event("Daily", Utc(2026, 3, 1, 9));
+        series.Recurrence = "daily";
+        var edited = CalSeriesScope.Clone(series);
+        edited.Title = "Daily, moved";
+        var occurrence = Utc(2026, 3, 5, 9);
+
+        var plan = CalSeriesScope.ApplyEdit(series, edited, occurrence, CalSeriesScope.This);
+        Assert.Equal("2026-03-05T08:59:00.000Z", plan.Upserts[0].RecurrenceUntil);
+        Assert.Equal(("none", "Daily, moved"), (plan.Upserts[1].Recurrence, plan.Upserts[1].Title));
+        Assert.NotEqual(series.Id, plan.Upserts[1].Id);
+
+        plan = CalSeriesScope.ApplyEdit(series, edited, occurrence, CalSeriesScope.Following);
+        Assert.Equal("2026-03-05T08:59:00.000Z", plan.Upserts[0].RecurrenceUntil);
+        Assert.Equal(("daily", series.SourceEventId + "-tail"), (plan.Upserts[1].Recurrence, plan.Upserts[1].SourceEventId));
+
+        Assert.Same(edited, Assert.Single(CalSeriesScope.ApplyEdit(series, edited, occurrence, CalSeriesScope.Series).Upserts));
+
+        plan = CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.This);
+        Assert.Equal(occurrence - 1, CalendarMath.RecurrenceUntilMs(Assert.Single(plan.Upserts)));
+        plan = CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Following);
+        Assert.Equal("2026-03-05T08:59:00.000Z", Assert.Single(plan.Upserts).RecurrenceUntil);
+        Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Series).Deletes));
+        Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, series.StartMs, CalSeriesScope.This).Deletes));
+    }
+
+    [AvaloniaFact]
+    public async Task EventWindowKeepsMeetingOptionsAndOtherLink()
+    {
+        var s = await TestNode.NewMailboxAsync();
+        await Save(s, w =>
+        {
+            Field<TextBox>(w, "_title").Text = "Standup";
+            Field<CheckBox>(w, "_meeting").IsChecked = true;
+            Field<CheckBox>(w, "_lobby").IsChecked = true;
+            Field<CheckBox>(w, "_guestShare").IsChecked = true;
+        });
+        var meeting = Assert.Single(s.Store.CalendarEvents).Meeting!;
+        Assert.Equal((true, false, true), (meeting.Settings.Lobby, meeting.Settings.AutoAdmitVerified, meeting.Settings.AllowGuestScreenShare));
+        Assert.Contains("Waiting room: on", await Http.GetStringAsync(meeting.JoinUrl));
+
+        await Save(s, w =>
+        {
+            Field<TextBox>(w, "_title").Text = "Vendor call";
+            Field<TextBox>(w, "_otherLink").Text = " https://zoom.example/j/42 ";
+        });
+        var plain = s.Store.CalendarEvents.Single(e => e.Title == "Vendor call");
+        Assert.Equal("https://zoom.example/j/42", plain.MeetingUrl);
+        Assert.Null(plain.Meeting);
+    }
+
+    private static async Task Save(MailSession s, Action<EventWindow> fill)
+    {
+        var w = new EventWindow(s, null, new DateTime(2026, 5, 4, 10, 0, 0));
+        fill(w);
+        var save = typeof(EventWindow).GetMethod("SaveAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)save.Invoke(w, [new List<CalendarAttendee>()])!;
+    }
+
+    private static T Field<T>(EventWindow w, string name) =>
+        (T)typeof(EventWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+}

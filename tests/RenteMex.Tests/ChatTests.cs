@@ -1,0 +1,127 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using RenteMex.Crypto;
+using RenteMex.Linux;
+using RenteMex.Linux.Views;
+using RenteMex.Session;
+using RenteMex.Vault;
+
+namespace RenteMex.Tests;
+
+public sealed class ChatTests
+{
+    private static async Task<(MailSession A, MailSession B)> TwoMailboxesAsync()
+    {
+        TestNode.UseFreshHome();
+        return (await TestNode.NewMailboxAsync(), await TestNode.NewMailboxAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task Contacts_are_keyed_by_address_and_deleted_by_it()
+    {
+        var (a, _) = await TwoMailboxesAsync();
+        a.UpsertContact(new MailContact { Name = "Bo", Address = "bo@x.example" });
+        a.UpsertContact(new MailContact { Name = "Bo Ray", Address = "BO@x.example" });
+        Assert.Equal("Bo Ray", Assert.Single(a.Store.Contacts).Name);
+        a.DeleteContact("bo@x.example");
+        Assert.Empty(a.Store.Contacts);
+    }
+
+    [AvaloniaFact]
+    public async Task A_chat_reaches_the_peer_unread_until_opened()
+    {
+        var (a, b) = await TwoMailboxesAsync();
+        a.EnsureChatThread(b.Address);
+        await a.SendChatAsync(b.Address, "hi");
+        await a.SendChatAsync(b.Address, "", [new MailAttachment { Name = "plan.txt", DataB64 = "aGk=" }]);
+        Assert.Same(a.EnsureChatThread(b.Address), Assert.Single(a.Store.ChatThreads));
+        Assert.All(a.Store.ChatMessages, m => Assert.True(m.Outgoing));
+
+        await b.CatchUpAsync();
+        var thread = Assert.Single(b.Store.ChatThreads);
+        Assert.Equal((a.Address, 2, "plan.txt"), (thread.PeerAddress, thread.Unread, thread.LastPreview));
+        Assert.Equal(["hi", ""], b.Store.ChatMessages.Select(m => m.Text));
+        Assert.Equal("aGk=", b.Store.ChatMessages[1].Attachments.Single().DataB64);
+        b.MarkChatRead(a.Address);
+        Assert.Equal(0, thread.Unread);
+    }
+
+    [AvaloniaFact]
+    public async Task Notes_to_self_stay_on_this_pc()
+    {
+        var (a, _) = await TwoMailboxesAsync();
+        var notes = a.EnsureNotesToSelf();
+        Assert.StartsWith("self", notes.Id);
+        Assert.Equal(a.Address, notes.PeerAddress);
+        await a.SendChatAsync(a.Address, "buy milk");
+        Assert.Equal(0L, (long?)(await a.Node.GetAsync("/api/sync?cursor=0"))["cursor"]);
+        Assert.Equal("buy milk", notes.LastPreview);
+        Assert.Same(notes, a.EnsureNotesToSelf());
+    }
+
+    [AvaloniaFact]
+    public async Task A_group_reaches_its_members_and_calls_them_all()
+    {
+        var (a, b) = await TwoMailboxesAsync();
+        await a.CreateGroupAsync("Team", [b.Address]);
+        var group = Assert.Single(a.Store.ChatThreads);
+        Assert.True(group.IsGroup);
+        await a.SendChatAsync(group.PeerAddress, "hello team");
+
+        await b.CatchUpAsync();
+        var theirs = Assert.Single(b.Store.ChatThreads);
+        Assert.Equal((group.PeerAddress, "Team", true, 1), (theirs.PeerAddress, theirs.PeerName, theirs.IsGroup, theirs.Unread));
+        Assert.Equal([a.Address, b.Address], theirs.Members);
+        Assert.Equal("hello team", b.Store.ChatMessages.Single().Text);
+        await a.CatchUpAsync();
+        Assert.Single(a.Store.ChatMessages);
+
+        await a.StartCallAsync(group.PeerAddress, "video");
+        Assert.Equal([b.Address], a.ActiveCall!.Legs);
+        await b.CatchUpAsync();
+        Assert.True(b.ActiveCall!.IsHub);
+        Assert.Equal([a.Address], b.ActiveCall.Legs);
+    }
+
+    [AvaloniaFact]
+    public async Task A_call_rings_is_answered_and_ends_for_both()
+    {
+        var (a, b) = await TwoMailboxesAsync();
+        await a.StartCallAsync(b.Address, "voice");
+        Assert.Equal(("outgoing", "ringing"), (a.ActiveCall!.Direction, a.ActiveCall.Status));
+
+        await b.CatchUpAsync();
+        Assert.Equal(("incoming", "ringing", a.Address), (b.ActiveCall!.Direction, b.ActiveCall.Status, b.ActiveCall.Peer));
+        await b.AnswerCallAsync();
+        await a.CatchUpAsync();
+        Assert.Equal("connected", a.ActiveCall.Status);
+
+        await a.EndCallAsync(default);
+        await b.CatchUpAsync();
+        Assert.Null(a.ActiveCall);
+        Assert.Null(b.ActiveCall);
+        Assert.Equal("Call ended", b.Status);
+    }
+
+    [AvaloniaFact]
+    public async Task A_call_to_an_unknown_address_fails_without_a_call()
+    {
+        var (a, _) = await TwoMailboxesAsync();
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => a.StartCallAsync("nobody@seltania.com", "voice"));
+        Assert.Equal("No SELTANIA mailbox at nobody@seltania.com.", ex.Message);
+        Assert.Null(a.ActiveCall);
+    }
+
+    [AvaloniaFact]
+    public async Task Voice_with_no_conversation_asks_for_one()
+    {
+        var s = await TestNode.SignInAppAsync();
+        var space = new MessagesSpace();
+        var voice = space.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "Voice");
+        voice.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains(space.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Pick a conversation first." && t.IsVisible);
+        Assert.Null(s.ActiveCall);
+    }
+}
