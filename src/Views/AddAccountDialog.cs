@@ -36,6 +36,8 @@ public class AddAccountDialog : Window
         _kind.Items.Add("Create SELTANIA (six words)");
         _kind.Items.Add("Recover SELTANIA (six words)");
         _kind.Items.Add("Hosted (domain + password)");
+        // The initializer's SelectedIndex = 0 is dropped while the box is still empty.
+        _kind.SelectedIndex = 0;
         // Each change of kind shows only the fields for that kind and clears any earlier error.
         _kind.SelectionChanged += (_, _) => PaintFields();
 

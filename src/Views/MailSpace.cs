@@ -828,6 +828,8 @@ public class MailSpace : UserControl, ISpace
         {
             _selected = row.Conv;
             _selectedDraft = null;
+            // Opening a thread counts as reading it, as Open in the menu and the J/K keys do.
+            if (row.Conv.Unread) S?.MarkThreadRead(row.Conv.ThreadId, false);
         }
         // The list is re-rendered before the reader because row tints read `_selected` at build
         // time.

@@ -215,7 +215,8 @@ public class MessagesSpace : UserControl, ISpace
         Grid.SetRow(composer, 3);
         chatRoot.Children.Add(composer);
 
-        _entry.KeyDown += (_, e) =>
+        // Tunnel, so this runs before the TextBox itself takes Enter for a new line.
+        _entry.AddHandler(KeyDownEvent, (_, e) =>
         {
             // Enter sends and Shift+Enter adds a newline. Marking the event handled stops
             // AcceptsReturn from also inserting the newline.
@@ -224,7 +225,7 @@ public class MessagesSpace : UserControl, ISpace
                 e.Handled = true;
                 _ = SendAsync();
             }
-        };
+        }, RoutingStrategies.Tunnel);
 
         Grid.SetColumn(chatRoot, 1);
         page.Children.Add(railBorder);
