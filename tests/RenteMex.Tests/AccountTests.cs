@@ -35,6 +35,7 @@ public class AccountTests
         hub.Active.StopPump();
         var taken = await Assert.ThrowsAsync<InvalidOperationException>(() => new MailboxHub().CreateMeshAsync(SeltaniaCrypto.GenerateRecoveryWords(), name, "", ""));
         Assert.Contains("taken", taken.Message);
+        await MailTests.MailAsync(await TestNode.NewMailboxAsync(), name + "@seltania.com", "Kept on the node");
 
         TestNode.UseFreshHome();
         var again = new MailboxHub();
@@ -42,6 +43,8 @@ public class AccountTests
         Assert.Equal(name + "@seltania.com", again.Active!.Address);
         Assert.Equal(hub.Active.AccountId, again.Active.AccountId);
         again.Active.StopPump();
+        await again.Active.CatchUpAsync();
+        Assert.Contains(again.Active.VisibleConversations, c => c.Subject == "Kept on the node");
     }
 
     [AvaloniaFact]

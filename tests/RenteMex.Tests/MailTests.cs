@@ -23,7 +23,7 @@ public sealed class MailTests
 
     /// <summary>Ends the undo window of what was queued (the first test waits it out for real), then
     /// runs the pass that hands it to the node; returns the thread id.</summary>
-    private static async Task<string> MailAsync(MailSession from, string to, string subject, string threadId = "")
+    internal static async Task<string> MailAsync(MailSession from, string to, string subject, string threadId = "")
     {
         await from.SendAsync(from.Address, [to], [], [], subject, "<p>Hi</p>", threadId);
         var queued = from.Store.Messages.Last();
