@@ -90,9 +90,7 @@ public sealed class MailConversation
     {
         get
         {
-            var text = Latest.Text.Length > 0 ? Latest.Text : Latest.Html;
-            text = System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", " ");
-            text = System.Net.WebUtility.HtmlDecode(text).ReplaceLineEndings(" ").Trim();
+            var text = RenteMex.Linux.HtmlText.FullText(Latest).ReplaceLineEndings(" ").Trim();
             return text.Length > 120 ? text[..120] : text;
         }
     }
