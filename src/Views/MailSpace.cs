@@ -425,10 +425,10 @@ public class MailSpace : UserControl, ISpace
             "subject" => convs.OrderBy(c => c.Subject, StringComparer.OrdinalIgnoreCase),
             _ => convs,
         };
-        // For "date" and "from" the rows end up newest first. LINQ sorting is stable, so the
-        // from-name order only breaks ties between equal SortAt values. "subject" keeps the
-        // subject order, and any other mode keeps store order.
-        var list = _arrange is "date" or "from"
+        // For "date" the rows end up newest first. LINQ sorting is stable, so "from" keeps the
+        // store's newest-first order within one sender. "subject" keeps the subject order, and
+        // any other mode keeps store order.
+        var list = _arrange is "date"
             ? convs.OrderByDescending(c => c.SortAt).ToList()
             : convs.ToList();
         // Reverse runs last, after filter and arrange. It flips whatever order the arrange mode
@@ -583,7 +583,8 @@ public class MailSpace : UserControl, ISpace
         Grid.SetColumn(avatar, 1);
         grid.Children.Add(avatar);
 
-        var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 9, 8, 9) };
+        // Tight rows drop the text's vertical margin, so the 52 px minimum sets their height.
+        var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Margin = _tightSpacing ? new Thickness(0, 0, 8, 0) : new Thickness(0, 9, 8, 9) };
         var nameRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
         nameRow.Children.Add(new TextBlock
         {
@@ -689,6 +690,8 @@ public class MailSpace : UserControl, ISpace
                 return;
             }
             var startPt = e.GetPosition(border);
+            // Handled, so the ListBox does not select (and re-render) under this press.
+            e.Handled = true;
             e.Pointer.Capture(border);
             pendingSelect = true;
             bool dragging = false;
@@ -1242,7 +1245,7 @@ public class MailSpace : UserControl, ISpace
     internal void TrashSelected()
     {
         if (S is null) return;
-        var ids = SelectedThreadIds.ToList();
+        var ids = S.Folder == "drafts" && _selectedDraft is { } draft ? [draft.Id] : SelectedThreadIds.ToList();
         if (ids.Count == 0) return;
         // Delete depends on the current folder. In drafts it deletes drafts, in trash it removes
         // threads for good, and anywhere else it moves them to trash.
@@ -1259,7 +1262,7 @@ public class MailSpace : UserControl, ISpace
         {
             S.MoveThreads(ids, "trash");
         }
-        _selected = null;
+        _selected = null; _selectedDraft = null;
         _checked.Clear();
         HideCompose();
         State.Raise();
