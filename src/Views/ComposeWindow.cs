@@ -156,8 +156,7 @@ public class ComposeWindow : Window
         var subjectLabel = new TextBlock { Text = "Subject", FontSize = 13, Foreground = Ui.Muted, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(subjectLabel, 1); Grid.SetRow(subjectLabel, 4);
         fieldGrid.Children.Add(subjectLabel);
-        // Subject starts in column 1 and spans two columns, so it sits over its own label.
-        Grid.SetColumn(_subject, 1); Grid.SetColumnSpan(_subject, 2); Grid.SetRow(_subject, 4);
+        Grid.SetColumn(_subject, 2); Grid.SetRow(_subject, 4);
         fieldGrid.Children.Add(_subject);
 
         Grid.SetRow(_body, 5); Grid.SetColumnSpan(_body, 3);

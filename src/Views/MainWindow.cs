@@ -164,9 +164,9 @@ public class MainWindow : Window
         _reverseSort = _prefs.ReverseSort;
         _tightSpacing = _prefs.TightSpacing;
         _focusedInbox = _prefs.FocusedInbox;
-        CurrentMail?.SetTightSpacing(_tightSpacing);
-        CurrentMail?.SetReverseSort(_reverseSort);
-        CurrentMail?.SetArrange(_arrange);
+        (_mailSpace ??= new MailSpace()).SetTightSpacing(_tightSpacing);
+        _mailSpace.SetReverseSort(_reverseSort);
+        _mailSpace.SetArrange(_arrange);
         // From here on PersistPrefs may write; this must stay last so the assignments above are
         // not saved half-applied.
         _prefsReady = true;
@@ -780,7 +780,7 @@ public class MainWindow : Window
             var destination = Updates.DesktopReleaseChannel.SuggestedDownloadPath(offer);
             // Progress arrives as a fraction from 0 to 1; 0.42 shows "Downloading… 42%", and 1 or
             // more switches to "Verifying…".
-            var progress = new Progress<double>(p => Dispatcher.UIThread.Post(() => _updateStatus.Text = p >= 1 ? "Verifying…" : $"Downloading… {(int)(p*100)}%"));
+            var progress = new Progress<double>(p => _updateStatus.Text = p >= 1 ? "Verifying…" : $"Downloading… {(int)(p*100)}%");
             var file = await _updates.DownloadVerifiedAsync(offer, destination, progress);
             // A null file means download or verification failed; nothing is launched and both
             // buttons are enabled again for a retry.
@@ -1059,9 +1059,10 @@ public class MainWindow : Window
     {
         var conv = CurrentMail?.SelectedConversation;
         if (S == null || conv == null) return;
-        var combo = new ComboBox { SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+        var combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var item in new[] { "Later today (3 hours)", "Tomorrow morning", "Next week" })
             combo.Items.Add(item);
+        combo.SelectedIndex = 0;
         var dialog = new ContentDialog("Snooze", combo, "Snooze", secondary: null, "Cancel");
         if (await dialog.ShowAsync(this) != ContentDialogResult.Primary) return;
         // Index 1 is the time left until the next 08:00 local, index 2 a week, and anything else
@@ -1207,7 +1208,7 @@ public class MainWindow : Window
             case Key.C when !ctrl: ApplySpace("messages"); e.Handled = true; break;
             case Key.F when ctrl: _searchBox.Focus(); e.Handled = true; break;
             // Typing returns earlier, so this guard only repeats that condition.
-            case Key.Divide when !typing: _searchBox.Focus(); e.Handled = true; break;
+            case Key.Divide or Key.OemQuestion when !typing: _searchBox.Focus(); e.Handled = true; break;
         }
     }
 
@@ -1226,6 +1227,6 @@ public class MainWindow : Window
     private void ComposeSelected(string mode)
     {
         if (S == null) { ContentDialog.Info("RenteMex", "Add an account first."); return; }
-        CurrentMail?.DockCompose(mode);
+        CurrentMail?.DockCompose(mode, CurrentMail.SelectedConversation?.Latest);
     }
 }
