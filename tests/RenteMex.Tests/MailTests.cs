@@ -1,5 +1,8 @@
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -128,6 +131,49 @@ public sealed class MailTests
         Assert.Equal("dft_2", Assert.Single(s.VisibleDrafts).Id);
         s.DeleteDraft("dft_2");
         Assert.Empty(s.VisibleDrafts);
+    }
+
+    [AvaloniaFact]
+    public async Task The_window_keeps_the_saved_arrange_opens_each_clicked_row_replies_and_deletes_a_draft()
+    {
+        var s = await TestNode.SignInAppAsync();
+        foreach (var (from, subject, age) in new[] { ("bo@x.example", "Bo old", 3000), ("cy@x.example", "Cy mid", 2000), ("bo@x.example", "Bo new", 1000) })
+            s.Store.Messages.Add(new MailMessage { Id = "msg_" + age, ThreadId = "thr_" + age, FromAddress = from, Subject = subject, Html = "<p>Hi</p>", CreatedAt = Now() - age });
+        new UiPrefs { Arrange = "from" }.Save();
+        var window = new MainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        Control Shown(string text) => window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == text);
+        double Top(string text) => Shown(text).TranslatePoint(default, window)!.Value.Y;
+        void Click(Control c)
+        {
+            // The headless hit test reads the last rendered frame.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            var p = c.TranslatePoint(new Point(2, 2), window)!.Value;
+            window.MouseDown(p, MouseButton.Left);
+            window.MouseUp(p, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+        // By sender, newest first within one sender.
+        Assert.True(Top("Bo new") < Top("Bo old") && Top("Bo old") < Top("Cy mid"));
+
+        Click(Shown("Bo new"));
+        Click(Shown("Cy mid"));
+        Assert.False(s.Conversation("thr_2000")!.Unread);
+        window.KeyPress(Key.R, RawInputModifiers.Control, PhysicalKey.R, "r");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "Re: Cy mid");
+
+        s.SaveDraft(new MailDraft { Id = "dft_1", To = "bo@x.example", Subject = "Plan", UpdatedAt = 1 });
+        State.Raise();
+        Dispatcher.UIThread.RunJobs();
+        Click(Shown("Drafts"));
+        Click(Shown("Plan"));
+        // Del, with the focus out of the docked composer's fields.
+        window.FocusManager!.ClearFocus();
+        window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        Assert.Empty(s.VisibleDrafts);
+        window.Close();
     }
 
     [AvaloniaFact]

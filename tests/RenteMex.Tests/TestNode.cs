@@ -41,10 +41,11 @@ public static class TestNode
         return port;
     }
 
-    /// <summary>Points the client at the stand-in and the vault at a new temp folder.</summary>
+    /// <summary>Points the client and its update check at the stand-in and the vault at a new temp folder.</summary>
     public static string UseFreshHome()
     {
         Environment.SetEnvironmentVariable("RENTEMEX_NODE", Url.Value);
+        Environment.SetEnvironmentVariable("RENTEMEX_UPDATES", Url.Value);
         var home = Directory.CreateTempSubdirectory("rentemex-test-").FullName;
         Environment.SetEnvironmentVariable("RENTEMEX_HOME", home);
         return home;
