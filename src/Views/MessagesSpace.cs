@@ -297,7 +297,7 @@ public class MessagesSpace : UserControl, ISpace
 
             // A row counts as selected if its id matches the open thread, or if its peer address
             // matches the current peer, ignoring case. The second check covers the case where only
-            // the peer is known, such as after New chat or Notes.
+            // the peer is known, such as after New chat.
             var sel = _threadId == th.Id || (!string.IsNullOrEmpty(_peer) && _peer!.Equals(th.PeerAddress, StringComparison.OrdinalIgnoreCase));
             var border = new Border
             {
@@ -337,7 +337,7 @@ public class MessagesSpace : UserControl, ISpace
         _logHost.Children.Clear();
         if (s == null || string.IsNullOrWhiteSpace(_peer)) return;
         // Looks up the thread by id first, then by peer address ignoring case. This way a peer set
-        // by New chat or Notes still finds its thread.
+        // by New chat still finds its thread.
         var thread = s.Store.ChatThreads.FirstOrDefault(t => t.Id == _threadId)
                      ?? s.Store.ChatThreads.FirstOrDefault(t => !string.IsNullOrEmpty(_peer) && t.PeerAddress.Equals(_peer, StringComparison.OrdinalIgnoreCase));
         var threadId = thread?.Id ?? _threadId;
@@ -443,6 +443,8 @@ public class MessagesSpace : UserControl, ISpace
         if (s == null) return;
         var thread = s.EnsureNotesToSelf();
         _peer = thread.Id.StartsWith("self", StringComparison.OrdinalIgnoreCase) ? thread.PeerAddress : thread.PeerAddress;
+        _threadId = thread.Id;
+        _peerBox.Text = thread.PeerAddress;
         Refresh();
     }
 

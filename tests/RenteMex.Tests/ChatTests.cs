@@ -1,7 +1,12 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using RenteMex.Crypto;
 using RenteMex.Linux;
 using RenteMex.Linux.Views;
@@ -123,5 +128,36 @@ public sealed class ChatTests
         voice.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Contains(space.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Pick a conversation first." && t.IsVisible);
         Assert.Null(s.ActiveCall);
+    }
+
+    /// <summary>Shows the Messages space and clicks the rail row that reads <paramref name="name"/>.</summary>
+    private static (Window, MessagesSpace) OpenThread(string name)
+    {
+        var space = new MessagesSpace();
+        var window = new Window { Content = space, Width = 1000, Height = 700 };
+        window.Show();
+        space.Refresh();
+        Dispatcher.UIThread.RunJobs();
+        var row = space.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == name);
+        window.MouseDown(row.TranslatePoint(new Point(2, 2), window)!.Value, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        return (window, space);
+    }
+
+    private static List<string?> Texts(Control v) => v.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+
+    [AvaloniaFact]
+    public async Task Notes_after_a_chat_show_the_notes_not_that_chat()
+    {
+        var s = await TestNode.SignInAppAsync();
+        var b = await TestNode.NewMailboxAsync();
+        await s.SendChatAsync(b.Address, "hi");
+        await s.SendChatAsync(b.Address, "bye"); // the rail previews "bye", so "hi" shows only in the log
+        var (window, space) = OpenThread(b.Address);
+        Assert.Contains("hi", Texts(space));
+        space.GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "Notes").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("hi", Texts(space));
+        window.Close();
     }
 }
