@@ -160,4 +160,15 @@ public sealed class ChatTests
         Assert.DoesNotContain("hi", Texts(space));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_chat_file_is_named_in_its_bubble()
+    {
+        var s = await TestNode.SignInAppAsync();
+        var b = await TestNode.NewMailboxAsync();
+        await s.SendChatAsync(b.Address, "", [new MailAttachment { Name = "plan.txt", DataB64 = "aGk=" }]);
+        var (window, space) = OpenThread(b.Address);
+        Assert.Contains(space.GetLogicalDescendants().OfType<Button>(), x => x.Content as string == "plan.txt");
+        window.Close();
+    }
 }
