@@ -248,8 +248,11 @@ public class MessagesSpace : UserControl, ISpace
         // The rail is rebuilt from scratch on every refresh. Row handlers are never detached,
         // because their rows are discarded.
         _threadsInner.Children.Clear();
-        // Newest activity comes first. SelectFirstForShot relies on this same ordering.
-        var threads = s.Store.ChatThreads.OrderByDescending(t => t.UpdatedAt).ToList();
+        // Newest activity comes first. SelectFirstForShot relies on this same ordering. The top
+        // search box keeps only threads whose name or address holds its text, ignoring case.
+        var q = s.Search.Trim();
+        var threads = s.Store.ChatThreads.OrderByDescending(t => t.UpdatedAt)
+            .Where(t => (t.PeerName ?? "").Contains(q, StringComparison.OrdinalIgnoreCase) || t.PeerAddress.Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
         foreach (var th in threads)
         {
             // For a group with no name the label is "Group". For a direct chat with no name it is

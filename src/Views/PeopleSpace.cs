@@ -118,12 +118,12 @@ namespace RenteMex.Linux.Views
             if (session is null) return;
             // Sorted before filtering, keyed by name or by address when the name is blank, so ""
             // and "  " names sort among addresses. The match ignores case and hits on either
-            // field.
+            // field. The top search box's text filters the same way, on top of this list's own box.
             var contacts = session.Store.Contacts
                 .OrderBy(c => string.IsNullOrWhiteSpace(c.Name) ? c.Address : c.Name)
-                .Where(c => _query.Length == 0
-                    || (c.Name?.Contains(_query, StringComparison.OrdinalIgnoreCase) ?? false)
-                    || c.Address.Contains(_query, StringComparison.OrdinalIgnoreCase))
+                .Where(c => new[] { _query, session.Search.Trim() }.All(q => q.Length == 0
+                    || (c.Name?.Contains(q, StringComparison.OrdinalIgnoreCase) ?? false)
+                    || c.Address.Contains(q, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
             foreach (var contact in contacts)
             {

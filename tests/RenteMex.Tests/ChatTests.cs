@@ -171,4 +171,21 @@ public sealed class ChatTests
         Assert.Contains(space.GetLogicalDescendants().OfType<Button>(), x => x.Content as string == "plan.txt");
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task The_top_search_filters_chats_and_people()
+    {
+        var s = await TestNode.SignInAppAsync();
+        s.EnsureChatThread("bo@x.example");
+        s.EnsureChatThread("cy@x.example");
+        s.UpsertContact(new MailContact { Name = "Bo", Address = "bo@x.example" });
+        s.UpsertContact(new MailContact { Name = "Cy", Address = "cy@x.example" });
+        s.Search = "CY";
+        var chats = new MessagesSpace();
+        var people = new PeopleSpace();
+        chats.Refresh();
+        people.Refresh();
+        Assert.Equal(["cy@x.example"], Texts(chats).Where(t => t?.EndsWith("@x.example") == true));
+        Assert.Equal(["Cy", "cy@x.example"], Texts(people).Where(t => t is "Bo" or "Cy" || t?.EndsWith("@x.example") == true));
+    }
 }
