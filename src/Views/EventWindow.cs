@@ -242,8 +242,6 @@ public class EventWindow : Window
             MaxHeight = 470,
             VerticalAlignment = VerticalAlignment.Top
         };
-        // This overrides the 470 limit above, so the scroller height is not capped.
-        scroller.MaxHeight = double.PositiveInfinity;
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
         var save = Ui.AccentButton(existing == null ? "Create" : "Save");
