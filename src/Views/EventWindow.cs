@@ -67,11 +67,12 @@ public class EventWindow : Window
         CanResize = true;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
+        // An opened occurrence of a series shows its own start, with the series' length.
         DateTime start = existing != null && existing.StartMs > 0
-            ? DateTimeOffset.FromUnixTimeMilliseconds(existing.StartMs).LocalDateTime : startLocal;
+            ? DateTimeOffset.FromUnixTimeMilliseconds(CalSeriesScope.IsRecurring(existing) ? OccurrenceStartMs : existing.StartMs).LocalDateTime : startLocal;
         // A missing end, or an end not after the start, becomes a one-hour default.
         DateTime end = existing != null && existing.EndMs > 0 && existing.EndMs > existing.StartMs
-            ? DateTimeOffset.FromUnixTimeMilliseconds(existing.EndMs).LocalDateTime : start.AddHours(1);
+            ? start.AddMilliseconds(existing.EndMs - existing.StartMs) : start.AddHours(1);
         CalendarMeetingSettings settings = existing?.Meeting?.Settings ?? new CalendarMeetingSettings();
 
         _title.Text = existing?.Title ?? "";
@@ -431,6 +432,14 @@ public class EventWindow : Window
             // An all-day event ends at midnight after the end date, so a one-day event on the 3rd
             // runs from 00:00 on the 3rd to 00:00 on the 4th and its end is exclusive.
             DateTime endTimeDate = allDay ? endDate.Date.AddDays(1) : endDate.Date.Add(_endTime.SelectedTime ?? TimeSpan.Zero);
+            // The editor shows the opened occurrence, so "Entire series" moves the dates back by
+            // as many days as lie between the series' first date and that occurrence.
+            if (_scope == "series" && _existing != null && CalSeriesScope.IsRecurring(_existing))
+            {
+                TimeSpan back = DateTimeOffset.FromUnixTimeMilliseconds(_existing.StartMs).LocalDateTime.Date - DateTimeOffset.FromUnixTimeMilliseconds(OccurrenceStartMs).LocalDateTime.Date;
+                startTimeDate += back;
+                endTimeDate += back;
+            }
             // The picked date and time are read as local wall time, so the Unix value follows the
             // machine's offset and not the time zone chosen in the combo box.
             long start = new DateTimeOffset(startTimeDate).ToUnixTimeMilliseconds();

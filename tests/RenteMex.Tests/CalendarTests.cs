@@ -188,9 +188,34 @@ public sealed class CalendarTests
         Assert.Null(plain.Meeting);
     }
 
-    private static async Task Save(MailSession s, Action<EventWindow> fill)
+    [AvaloniaFact]
+    public async Task EventWindowEditsTheOpenedOccurrence()
     {
-        var w = new EventWindow(s, null, new DateTime(2026, 5, 4, 10, 0, 0));
+        var s = await TestNode.NewMailboxAsync();
+        var series = Event("Daily", new DateTimeOffset(new DateTime(2026, 12, 1, 9, 0, 0)).ToUnixTimeMilliseconds());
+        series.Recurrence = "daily";
+        s.UpsertCalendar(series);
+        var occurrence = new DateTime(2026, 12, 17, 9, 0, 0);
+        long Ms(DateTime local) => new DateTimeOffset(local).ToUnixTimeMilliseconds();
+
+        await Save(s, w =>
+        {
+            Assert.Equal(occurrence.Date, Field<DatePicker>(w, "_startDate").SelectedDate);
+            Field<TimePicker>(w, "_startTime").SelectedTime = new TimeSpan(11, 0, 0);
+            Field<TimePicker>(w, "_endTime").SelectedTime = new TimeSpan(12, 0, 0);
+        }, series, occurrence, CalSeriesScope.Series);
+        var stored = Assert.Single(s.Store.CalendarEvents);
+        Assert.Equal((Ms(new DateTime(2026, 12, 1, 11, 0, 0)), Ms(new DateTime(2026, 12, 1, 12, 0, 0))), (stored.StartMs, stored.EndMs));
+
+        await Save(s, w => Field<TextBox>(w, "_title").Text = "Daily, moved", stored, occurrence.AddHours(2), CalSeriesScope.This);
+        var copy = s.Store.CalendarEvents.Single(e => e.Title == "Daily, moved");
+        Assert.Equal((Ms(new DateTime(2026, 12, 17, 11, 0, 0)), Ms(new DateTime(2026, 12, 17, 12, 0, 0))), (copy.StartMs, copy.EndMs));
+    }
+
+    private static async Task Save(MailSession s, Action<EventWindow> fill, CalendarEvent? existing = null, DateTime? occurrence = null, string scope = CalSeriesScope.Series)
+    {
+        var w = new EventWindow(s, existing, new DateTime(2026, 5, 4, 10, 0, 0), occurrence);
+        typeof(EventWindow).GetField("_scope", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(w, scope);
         fill(w);
         var save = typeof(EventWindow).GetMethod("SaveAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
         await (Task)save.Invoke(w, [new List<CalendarAttendee>()])!;
