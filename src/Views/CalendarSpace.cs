@@ -68,7 +68,7 @@ public class CalendarSpace : UserControl, ISpace
         {
             var b = Ui.TextButton(label);
             b.Tag = tag;
-            b.Click += (_, _) => { _view = tag; Rebuild(); };
+            b.Click += (_, _) => ShowView(tag);
             _viewBtns[tag] = b;
             tbLeft.Children.Add(b);
         }
@@ -151,7 +151,7 @@ public class CalendarSpace : UserControl, ISpace
 
     public void Refresh() => Rebuild();
 
-    /// <summary>Programmatically switches the calendar view (used by the keyboard shortcuts).</summary>
+    /// <summary>Switches the calendar view (used by the view buttons and the keyboard shortcuts).</summary>
     internal void ShowView(string view)
     {
         _view = view;
