@@ -117,7 +117,8 @@ public class CalendarSpace : UserControl, ISpace
         body.Children.Add(gridCol);
 
         var side = new Border { Background = Ui.White, BorderBrush = Ui.Border, BorderThickness = new Thickness(1, 0, 0, 0) };
-        var sideStack = new StackPanel();
+        var sideStack = new DockPanel();
+        DockPanel.SetDock(_dayTitle, Dock.Top);
         sideStack.Children.Add(_dayTitle);
         sideStack.Children.Add(new ScrollViewer { Content = _eventList });
         side.Child = sideStack;
