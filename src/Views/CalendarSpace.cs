@@ -312,8 +312,9 @@ public class CalendarSpace : UserControl, ISpace
             Child = stack,
         };
         // Double-clicking a cell starts a new event at 10:00 on that day, the same default as the
-        // New event button.
-        root.DoubleTapped += (_, _) => _ = OpenEditor(null, day.Date.AddHours(10));
+        // New event button. The first tap rebuilds the month, so the second press of a double-click
+        // lands on a new cell and is read from its click count.
+        root.PointerPressed += (_, e) => { if (e.ClickCount == 2) _ = OpenEditor(null, day.Date.AddHours(10)); };
         // Tapping a cell only repaints in month view, because only month view shows the selected
         // day.
         root.Tapped += (_, _) => { _selected = day.Date; if (_view == "month") Rebuild(); };
