@@ -32,8 +32,6 @@ public static class Ics
             else if (ev == null) continue;
             else if (name == "END" && value.Equals("VEVENT", StringComparison.OrdinalIgnoreCase))
             {
-                // The id follows the UID, so importing the same file again updates rather than duplicates.
-                if (ev.SourceEventId.Length > 0) ev.Id = "evt_" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(ev.SourceEventId)))[..16];
                 yield return ev;
                 ev = null;
             }

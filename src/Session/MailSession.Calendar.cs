@@ -72,6 +72,23 @@ public sealed partial class MailSession
         Commit();
     }
 
+    /// <summary>An imported event updates ours of the same UID (the n-th of a UID in the file our
+    /// n-th) in the fields a file carries; one that comes back unchanged is left alone and sends
+    /// nothing, so importing our own export changes nothing.</summary>
+    public void ImportCalendar(IEnumerable<CalendarEvent> imported)
+    {
+        var matched = new HashSet<CalendarEvent>();
+        foreach (var ev in imported)
+        {
+            var mine = Store.CalendarEvents.FirstOrDefault(e => (e.SourceEventId.Length > 0 ? e.SourceEventId : e.Id) == ev.SourceEventId && matched.Add(e));
+            if (mine == null) { UpsertCalendar(ev); matched.Add(ev); continue; }
+            var before = JsonSerializer.Serialize(mine, NodeClient.Json);
+            (mine.Title, mine.StartMs, mine.EndMs, mine.AllDay, mine.Timezone, mine.Recurrence, mine.RecurrenceUntil) = (ev.Title, ev.StartMs, ev.EndMs, ev.AllDay, ev.Timezone, ev.Recurrence, ev.RecurrenceUntil);
+            (mine.Location, mine.Notes, mine.Organizer, mine.Attendees) = (ev.Location, ev.Notes, ev.Organizer, ev.Attendees);
+            if (JsonSerializer.Serialize(mine, NodeClient.Json) != before) UpsertCalendar(mine);
+        }
+    }
+
     public void DeleteCalendar(string eventId)
     {
         Store.CalendarEvents.RemoveAll(e => e.Id == eventId);

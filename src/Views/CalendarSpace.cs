@@ -720,10 +720,10 @@ public class CalendarSpace : UserControl, ISpace
             var path = file[0].Path.LocalPath;
             if (path == null) return;
             var text = File.ReadAllText(path);
-            // Every event in the file is upserted under the "personal" value. An event matching an
-            // existing one is stored with UpsertCalendar rather than added twice.
+            // Every event in the file is imported under the "personal" value. An event whose UID
+            // matches an existing one updates it rather than being added twice.
             var imported = Ics.Parse(text, "personal").ToList();
-            foreach (var ev in imported) s.UpsertCalendar(ev);
+            s.ImportCalendar(imported);
             // Gives "Imported 1 event." or "Imported 3 events.", and a separate message for a file
             // with no events.
             State.StatusFooterMessage = imported.Count == 0 ? "No events in that file." : $"Imported {imported.Count} event{(imported.Count == 1 ? "" : "s")}.";

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Reflection;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using RenteMex.Calendar;
@@ -119,6 +120,31 @@ public sealed class CalendarTests
             e.RecurrenceUntil, e.Location, e.Notes, e.Organizer, string.Join(",", e.Attendees.Select(a => a.Email + "/" + a.Name + "/" + a.Status)));
         Assert.Equal(new[] { allDay, series, utc }.Select(Fields), back.Select(Fields));
         Assert.All(back, e => Assert.Matches("^evt_[0-9a-f]{16}$", e.Id));
+    }
+
+    [AvaloniaFact]
+    public async Task ReimportedExportChangesNothingAndAnEditedCopyUpdatesByUid()
+    {
+        var s = await TestNode.NewMailboxAsync();
+        var series = Event("Standup", Utc(2026, 5, 4, 9));
+        (series.Recurrence, series.Timezone, series.Color, series.Organizer) = ("daily", "Europe/Berlin", "#1a73e8", s.Address);
+        series.Attendees.Add(new CalendarAttendee { Email = "bo@mail.example" });
+        // A "This event" copy keeps the series' UID.
+        var exception = CalSeriesScope.Clone(series);
+        (exception.Id, exception.Recurrence, exception.StartMs, exception.EndMs) = ("evt_exception", "none", Utc(2026, 5, 9, 9), Utc(2026, 5, 9, 10));
+        s.UpsertCalendar(series);
+        s.UpsertCalendar(exception);
+        await s.CatchUpAsync();
+        var stored = JsonSerializer.Serialize(s.Store.CalendarEvents);
+        var text = Ics.Build(s.Store.CalendarEvents, "Mine");
+
+        s.ImportCalendar(Ics.Parse(text, "personal"));
+        Assert.Equal(stored, JsonSerializer.Serialize(s.Store.CalendarEvents));
+        Assert.Empty((HashSet<string>)typeof(MailSession).GetField("_invitesDue", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(s)!);
+
+        s.ImportCalendar(Ics.Parse(text.Replace("SUMMARY:Standup", "SUMMARY:Standup, room 2"), "personal"));
+        Assert.Equal(new (string, string, string?)[] { (series.Id, "Standup, room 2", "#1a73e8"), ("evt_exception", "Standup, room 2", "#1a73e8") },
+            s.Store.CalendarEvents.Select(e => (e.Id, e.Title, e.Color)));
     }
 
     [Fact]
