@@ -177,8 +177,9 @@ public class CalendarSpace : UserControl, ISpace
         _monthHost.IsVisible = _view == "month";
         _hourRoot.IsVisible = hourView;
 
-        // With no active session everything renders empty rather than failing.
-        var events = s?.Store.CalendarEvents ?? Enumerable.Empty<VaultEvent>();
+        // With no active session everything renders empty rather than failing. The top search box
+        // filters the events by title.
+        var events = s?.Store.CalendarEvents.Where(e => e.Title.Contains(s.Search.Trim(), StringComparison.OrdinalIgnoreCase)) ?? Enumerable.Empty<VaultEvent>();
         if (_view == "month")
         {
             BuildMonth(events);
