@@ -1095,7 +1095,7 @@ public class MailSpace : UserControl, ISpace
                 // "tap to fetch" appears only when the data is neither inline nor saved locally.
                 tileStack.Children.Add(new TextBlock { Text = att.HasInline || !string.IsNullOrEmpty(att.LocalPath) ? size : size + " — tap to fetch", FontSize = 11, Foreground = Ui.Muted });
                 tile.Content = tileStack;
-                tile.Click += async (_, _) => await SaveAttachmentAsync(att);
+                tile.Click += async (_, _) => await SaveAttachmentAsync(this, att);
                 Avalonia.Controls.ToolTip.SetTip(tile, "Save attachment");
                 attGrid.Children.Add(tile);
             }
@@ -1123,11 +1123,11 @@ public class MailSpace : UserControl, ISpace
         };
     }
 
-    private async Task SaveAttachmentAsync(MailAttachment att)
+    internal static async Task SaveAttachmentAsync(Avalonia.Visual owner, MailAttachment att)
     {
         try
         {
-            var top = Avalonia.Controls.TopLevel.GetTopLevel(this);
+            var top = Avalonia.Controls.TopLevel.GetTopLevel(owner);
             // With no TopLevel (view detached) the save is silently skipped. A cancelled picker
             // also returns null and ends here.
             if (top is null) return;

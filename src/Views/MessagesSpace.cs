@@ -371,7 +371,7 @@ public class MessagesSpace : UserControl, ISpace
             bg.Children.Add(new TextBlock { Text = m.Text, FontSize = 13, Foreground = Ui.Ink, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
             // Each attached file is named under the text; clicking the name saves that file.
             foreach (var att in m.Attachments)
-                bg.Children.Add(Ui.TextButton(att.Name, () => SaveAttachment(att)));
+                bg.Children.Add(Ui.TextButton(att.Name, () => _ = MailSpace.SaveAttachmentAsync(this, att)));
             border.Child = bg;
             _logHost.Children.Add(border);
         }
@@ -502,28 +502,6 @@ public class MessagesSpace : UserControl, ISpace
             Refresh();
         }
         catch (Exception e) { ShowError(e.Message); }
-    }
-
-    /// <summary>
-    /// Saves a chat file as a mail attachment is saved: a save picker named after the file, then the
-    /// file's inline data (chat files are always sent inline). The footer tells how it went.
-    /// </summary>
-    private async void SaveAttachment(MailAttachment att)
-    {
-        try
-        {
-            var file = await Ui.Main!.StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
-            {
-                SuggestedFileName = string.IsNullOrEmpty(att.Name) ? "attachment" : att.Name,
-                Title = "Save attachment",
-            });
-            if (file is null) return;
-            var data = Convert.FromBase64String(att.DataB64);
-            await System.IO.File.WriteAllBytesAsync(file.Path.LocalPath, data);
-            State.StatusFooterMessage = $"Saved {att.Name} ({data.Length:N0} bytes).";
-        }
-        catch (Exception e) { State.StatusFooterMessage = "Save failed: " + e.Message; }
-        State.Raise();
     }
 
     private async void StartCall(string kind)
