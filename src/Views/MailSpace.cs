@@ -686,6 +686,7 @@ public class MailSpace : UserControl, ISpace
         {
             if (e.GetCurrentPoint(border).Properties.IsRightButtonPressed)
             {
+                e.Handled = true;
                 ShowThreadContextMenu(border, c);
                 return;
             }
@@ -707,10 +708,9 @@ public class MailSpace : UserControl, ISpace
                 // Unhook at once so DoDragDrop starts only once per press.
                 border.PointerMoved -= MoveH;
                 var data = new Avalonia.Input.DataObject();
-                // The payload is SelectedThreadIds joined by newlines, not the pressed row's id.
-                // Dragging an unchecked row carries whatever is checked or open. Folder rows split
-                // on the same '\n' when the drop lands.
-                data.Set(Avalonia.Input.DataFormats.Text, string.Join("\n", SelectedThreadIds));
+                // The payload is the pressed row's id, or the checked ids joined by newlines when the
+                // pressed row is one of them. Folder rows split on the same '\n' when the drop lands.
+                data.Set(Avalonia.Input.DataFormats.Text, string.Join("\n", _checked.Contains(c.ThreadId) ? _checked : new[] { c.ThreadId }));
                 _ = Avalonia.Input.DragDrop.DoDragDrop(me, data, DragDropEffects.Move);
             }
             void ReleaseH(object? sender, PointerReleasedEventArgs re)
@@ -1464,7 +1464,11 @@ public class MailSpace : UserControl, ISpace
     private void PopOutCompose()
     {
         if (S is null) return;
-        var w = new ComposeWindow(S, _dockMode, _dockTo?.Text ?? "");
+        var w = new ComposeWindow(S, _dockMode, _dockTo?.Text ?? "", new MailDraft
+        {
+            Id = _dockDraftId, To = _dockTo?.Text ?? "", Cc = _dockCc?.Text ?? "", Subject = _dockSubject?.Text ?? "",
+            Html = "<p>" + HtmlEscape(_dockBody?.Text ?? "") + "</p>", ThreadId = _dockThreadId,
+        });
         w.Show(Ui.Main);
         HideCompose();
     }

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using RenteMex.Crypto;
@@ -134,7 +135,7 @@ public sealed class MailTests
     }
 
     [AvaloniaFact]
-    public async Task The_window_keeps_the_saved_arrange_opens_each_clicked_row_replies_and_deletes_a_draft()
+    public async Task The_window_keeps_the_saved_arrange_opens_each_clicked_row_and_its_menu_pops_out_a_reply_and_deletes_a_draft()
     {
         var s = await TestNode.SignInAppAsync();
         foreach (var (from, subject, age) in new[] { ("bo@x.example", "Bo old", 3000), ("cy@x.example", "Cy mid", 2000), ("bo@x.example", "Bo new", 1000) })
@@ -163,6 +164,27 @@ public sealed class MailTests
         window.KeyPress(Key.R, RawInputModifiers.Control, PhysicalKey.R, "r");
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Text == "Re: Cy mid");
+
+        // With Cy mid open, another row's menu acts on that row.
+        ContextMenu? menu = null;
+        MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m);
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        var bo = Shown("Bo new").TranslatePoint(new Point(2, 2), window)!.Value;
+        window.MouseDown(bo, MouseButton.Right);
+        window.MouseUp(bo, MouseButton.Right);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(menu!.IsOpen);
+        menu.Items.OfType<MenuItem>().Single(i => i.Header as string == "Toggle star").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(s.Conversation("thr_1000")!.Starred);
+
+        // The reply pops out with what was typed, and is sent in its thread.
+        window.GetVisualDescendants().OfType<TextBox>().Single(t => t.AcceptsReturn && t.IsVisible).Text = "See you";
+        window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Pop out").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var popped = window.OwnedWindows.OfType<ComposeWindow>().Single();
+        Assert.Equal(["cy@x.example", "Re: Cy mid", "See you"], popped.GetVisualDescendants().OfType<TextBox>().Select(t => t.Text).Where(t => t is "cy@x.example" or "Re: Cy mid" or "See you"));
+        popped.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == "Send (Ctrl+Enter)").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("Re: Cy mid", "thr_2000"), (s.Store.Messages.Last().Subject, s.Store.Messages.Last().ThreadId));
 
         s.SaveDraft(new MailDraft { Id = "dft_1", To = "bo@x.example", Subject = "Plan", UpdatedAt = 1 });
         State.Raise();
