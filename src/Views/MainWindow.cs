@@ -868,7 +868,7 @@ public class MainWindow : Window
         PaintNavRail();
         // ShowSpace receives the normalized name, so the switch there only needs "people".
         ShowSpace(State.Space);
-        PaintSearchWatermark(space);
+        PaintSearchWatermark(State.Space);
         AnimateSpaceInUi();
         PersistPrefs();
     }

@@ -529,6 +529,7 @@ public class MessagesSpace : UserControl, ISpace
         Dispatcher.UIThread.Post(() =>
         {
             _peer = peer;
+            _threadId = null;
             if (peer != null) { _peerBox.IsVisible = true; _peerBox.Text = peer; }
             Refresh();
         });

@@ -162,6 +162,25 @@ public sealed class ChatTests
     }
 
     [AvaloniaFact]
+    public async Task New_chat_after_a_chat_shows_the_new_one()
+    {
+        var s = await TestNode.SignInAppAsync();
+        var b = await TestNode.NewMailboxAsync();
+        await s.SendChatAsync(b.Address, "hi");
+        await s.SendChatAsync(b.Address, "bye");
+        var (window, space) = OpenThread(b.Address);
+        Window? dialog = null;
+        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => dialog = w);
+        space.GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "New chat").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        while (dialog is null) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+        dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "cy@mail.example";
+        dialog.GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "Open").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain("hi", Texts(space));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task A_chat_file_is_named_in_its_bubble()
     {
         var s = await TestNode.SignInAppAsync();
@@ -169,6 +188,17 @@ public sealed class ChatTests
         await s.SendChatAsync(b.Address, "", [new MailAttachment { Name = "plan.txt", DataB64 = "aGk=" }]);
         var (window, space) = OpenThread(b.Address);
         Assert.Contains(space.GetLogicalDescendants().OfType<Button>(), x => x.Content as string == "plan.txt");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task People_asks_to_find_a_person()
+    {
+        await TestNode.SignInAppAsync();
+        var window = new MainWindow();
+        window.Show();
+        window.GetVisualDescendants().OfType<Button>().Single(b => b.Tag as string == "contacts").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Watermark == "Find a person");
         window.Close();
     }
 
