@@ -170,7 +170,7 @@ public sealed class ChatTests
         await s.SendChatAsync(b.Address, "bye");
         var (window, space) = OpenThread(b.Address);
         Window? dialog = null;
-        Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => dialog = w);
+        using var dialogOpened = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => dialog = w);
         space.GetLogicalDescendants().OfType<Button>().Single(x => x.Content as string == "New chat").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         while (dialog is null) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
         dialog.GetLogicalDescendants().OfType<TextBox>().Single().Text = "cy@mail.example";

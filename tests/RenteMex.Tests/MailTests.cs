@@ -167,7 +167,7 @@ public sealed class MailTests
 
         // With Cy mid open, another row's menu acts on that row.
         ContextMenu? menu = null;
-        MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m);
+        using var menuOpened = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((m, _) => menu = m);
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
         var bo = Shown("Bo new").TranslatePoint(new Point(2, 2), window)!.Value;
         window.MouseDown(bo, MouseButton.Right);
