@@ -93,32 +93,35 @@ public static class CalOccurrences
             // local — iterating in local time drifts by an hour.
             var (wallStart, wallEnd) = WallTimes(ev);
             var duration = wallEnd - wallStart;
+            // The window [start, end) is local; it is compared in the event's wall time.
+            var zone = ZoneOf(ev);
+            var (from, to) = (InZone(start, zone), InZone(end, zone));
             if (ev.Recurrence is "daily" or "weekly" or "monthly" or "yearly")
             {
                 var until = UntilWall(ev, wallStart);
                 var current = wallStart;
                 var currentEnd = wallEnd;
                 var guard = 0;
-                // The guard caps expansion at 400 steps per event, so a long daily series stops
-                // after 400 occurrences counted from its first start, not from the window start.
-                while (current < end && guard++ < 400)
+                // The guard caps expansion at 400 steps per event, counted from the window start:
+                // steps before the window are not counted, so a long-running series still shows.
+                while (current < to && (current < from || guard++ < 400))
                 {
                     // Until is checked against the occurrence start only, so an occurrence
                     // starting exactly at until is still kept.
                     if (until.HasValue && current > until.Value) break;
                     // Overlap test against [start, end): an occurrence that began before the
                     // window but is still running is included.
-                    if (currentEnd > start && current < end)
-                        results.Add(new Occurrence(ev, current, currentEnd));
+                    if (currentEnd > from && current < to)
+                        results.Add(new Occurrence(ev, ToLocal(current, zone), ToLocal(currentEnd, zone)));
                     // Start and end step separately so the wall-clock duration is kept. AddMonths
                     // clamps to the month's last day, so Jan 31 steps to Feb 28 or 29.
                     current = Add(current, ev.Recurrence);
                     currentEnd = Add(currentEnd, ev.Recurrence);
                 }
             }
-            else if (wallEnd > start && wallStart < end)
+            else if (wallEnd > from && wallStart < to)
             {
-                results.Add(new Occurrence(ev, wallStart, wallEnd));
+                results.Add(new Occurrence(ev, ToLocal(wallStart, zone), ToLocal(wallEnd, zone)));
             }
         }
         // Occurrences are collected per event, so this sort merges all events into one
@@ -126,7 +129,7 @@ public static class CalOccurrences
         return results.OrderBy(o => o.Start).ToList();
     }
 
-    private static DateTime Add(DateTime value, string recurrence) => recurrence switch
+    internal static DateTime Add(DateTime value, string recurrence) => recurrence switch
     {
         "daily" => value.AddDays(1),
         "weekly" => value.AddDays(7),
@@ -147,6 +150,13 @@ public static class CalOccurrences
             ? (startDto.LocalDateTime, endDto.LocalDateTime)
             : (TimeZoneInfo.ConvertTime(startDto, zone).DateTime, TimeZoneInfo.ConvertTime(endDto, zone).DateTime);
     }
+
+    // A local time as wall time in the zone, and back; laptop-local stays as it is.
+    private static DateTime InZone(DateTime local, TimeZoneInfo? zone) =>
+        zone == null ? local : TimeZoneInfo.ConvertTime(new DateTimeOffset(local), zone).DateTime;
+
+    private static DateTime ToLocal(DateTime wall, TimeZoneInfo? zone) =>
+        zone == null ? wall : DateTimeOffset.FromUnixTimeMilliseconds(RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(wall, zone.Id)).LocalDateTime;
 
     internal static TimeZoneInfo? ZoneOf(CalendarEvent ev)
     {

@@ -57,10 +57,12 @@ public static class CalSeriesScope
                 var truncated = Clone(series);
                 // The series ends one minute before the chosen occurrence. An occurrence at
                 // 10:00:00 gives an until of 09:59:00.000Z. If the occurrence is the first one,
-                // the existing until is kept.
+                // the existing until is kept and the series starts one step later instead.
                 truncated.RecurrenceUntil = occurrenceStartMs > seriesStart
                     ? UntilIso(occurrenceStartMs - 60_000)
                     : series.RecurrenceUntil;
+                if (occurrenceStartMs <= seriesStart)
+                    (truncated.StartMs, truncated.EndMs) = (NextMs(series, series.StartMs), NextMs(series, series.EndMs));
                 // Sequence and UpdatedAt change on every rewritten event so other copies can tell
                 // it is newer.
                 truncated.Sequence += 1;
@@ -130,6 +132,9 @@ public static class CalSeriesScope
             }
             default:
             {
+                // From the first occurrence on nothing would remain, so the whole series is deleted.
+                if (occurrenceStartMs <= series.StartMs)
+                    return new ScopePlan(new List<CalType>(), new List<string> { series.Id });
                 var truncated = Clone(series);
                 // Clamped at 0 so an occurrence in the first minute after the epoch cannot give a
                 // negative time.
@@ -150,7 +155,15 @@ public static class CalSeriesScope
         // Written in UTC with a literal Z and millisecond precision, for example
         // 2024-01-01T08:59:00.000Z.
         var dto = DateTimeOffset.FromUnixTimeMilliseconds(unixMs).ToUniversalTime();
-        return dto.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        return dto.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>The instant one recurrence step after <paramref name="unixMs"/>, stepped in the
+    /// series' wall time as CalOccurrences steps it.</summary>
+    private static long NextMs(CalType series, long unixMs)
+    {
+        var wall = CalendarMath.WallTime(unixMs, series.Timezone);
+        return CalendarMath.WallTimeToUtcMs(CalOccurrences.Add(wall, series.Recurrence), series.Timezone);
     }
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

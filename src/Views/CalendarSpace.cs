@@ -227,7 +227,7 @@ public class CalendarSpace : UserControl, ISpace
     private Grid MakeHeaderGrid(int days, DateTime start)
     {
         var header = new Grid();
-        header.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(64)));
+        header.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(GutterWidth)));
         var names = new[] { "Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat" };
         for (var c = 0; c < days; c++)
         {
@@ -686,15 +686,14 @@ public class CalendarSpace : UserControl, ISpace
         // closing the dialog, maps to "series".
         var scope = result == ContentDialogResult.Primary ? "this"
                   : result == ContentDialogResult.Secondary ? "following" : "series";
-        // The clicked occurrence is local wall time. It is converted in the event's own timezone
-        // to UTC milliseconds so it lines up with the series' stored times.
-        var selectedMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(occurrenceLocal, ev.Timezone);
+        // The clicked occurrence is local wall time. It is converted to UTC milliseconds so it
+        // lines up with the series' stored times.
+        var selectedMs = RenteMex.Calendar.CalendarMath.WallTimeToUtcMs(occurrenceLocal, null);
         var plan = CalSeriesScope.ApplyDelete(ev, selectedMs, scope);
         // For a recurring event, the plan's Upserts are the series pieces that remain after the
-        // split, and Deletes are the records removed outright.
+        // split, and keep their meeting; Deletes are the records removed outright.
         foreach (var up in plan.Upserts)
         {
-            try { await s.CancelCalendarMeetingAsync(up); } catch { }
             s.UpsertCalendar(up);
         }
         foreach (var id in plan.Deletes)

@@ -199,9 +199,9 @@ public class EventWindow : Window
         {
             if (_attendeeList.SelectedItem is not string selected) return;
             // The address is taken from the text after the last '<' in the "Name <email>" line
-            // that RefreshAttendees builds. Every attendee with that address is removed.
-            string email = selected.Split('<').LastOrDefault()?.TrimEnd('>').Trim().ToLowerInvariant() ?? "";
-            attendees.RemoveAll(c => c.Email == email);
+            // that RefreshAttendees builds. Every attendee with that address, in any case, is removed.
+            string email = selected.Split('<').LastOrDefault()?.TrimEnd('>').Trim() ?? "";
+            attendees.RemoveAll(c => c.Email.Equals(email, StringComparison.OrdinalIgnoreCase));
             RefreshAttendees(attendees);
         };
         attendeesPanel.Children.Add(removeButton);
@@ -326,10 +326,10 @@ public class EventWindow : Window
         {
             // New events have no occurrence, so zero is returned.
             if (_existing == null) return 0;
-            // A given occurrence start is a wall time in the event's own time zone. Without one,
-            // or with DateTime.MinValue, the series start is used.
+            // A given occurrence start is a local wall time, as CalOccurrences gives it. Without
+            // one, or with DateTime.MinValue, the series start is used.
             if (_occurrenceStart is { } start && start > DateTime.MinValue)
-                return CalendarMath.WallTimeToUtcMs(start, _existing.Timezone);
+                return CalendarMath.WallTimeToUtcMs(start, null);
             return _existing.StartMs;
         }
     }
@@ -383,9 +383,7 @@ public class EventWindow : Window
             CalSeriesScope.ScopePlan plan = CalSeriesScope.ApplyDelete(ev, OccurrenceStartMs, scope);
             foreach (CalendarEvent upsert in plan.Upserts)
             {
-                // The meeting is cancelled before each rewritten event is stored. A failed cancel
-                // is ignored so the local change still goes through.
-                try { await _s.CancelCalendarMeetingAsync(upsert); } catch { }   // best effort
+                // The rewritten events are what remains of the series, so their meeting stays.
                 _s.UpsertCalendar(upsert);
             }
             foreach (string id in plan.Deletes)
@@ -465,7 +463,7 @@ public class EventWindow : Window
             ev.Recurrence = recurrence;
             // Stored as a UTC ISO-8601 string with milliseconds built from local midnight of the
             // chosen date, so east of UTC the text can show the day before.
-            ev.RecurrenceUntil = recurrenceUntilMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(recurrenceUntilMs).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'") : "";
+            ev.RecurrenceUntil = recurrenceUntilMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(recurrenceUntilMs).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture) : "";
             ev.Location = _location.Text?.Trim() ?? "";
             ev.Notes = _notes.Text?.Trim() ?? "";
             ev.ReminderMinutes = _reminder.SelectedItem is ComboBoxItem reminder && reminder.Tag is int value ? value : 0;

@@ -1,9 +1,14 @@
+using System.Globalization;
 using System.Net;
 using System.Reflection;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using RenteMex.Calendar;
+using RenteMex.Linux;
 using RenteMex.Linux.Views;
 using RenteMex.Session;
 using RenteMex.Vault;
@@ -187,6 +192,52 @@ public sealed class CalendarTests
         Assert.Equal("2026-03-05T08:59:00.000Z", Assert.Single(plan.Upserts).RecurrenceUntil);
         Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Series).Deletes));
         Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, series.StartMs, CalSeriesScope.This).Deletes));
+
+        // From the first occurrence: "following" deletes the series, "this" starts it a day later.
+        plan = CalSeriesScope.ApplyDelete(series, series.StartMs, CalSeriesScope.Following);
+        Assert.Equal((0, series.Id), (plan.Upserts.Count, Assert.Single(plan.Deletes)));
+        plan = CalSeriesScope.ApplyEdit(series, edited, series.StartMs, CalSeriesScope.This);
+        Assert.Equal((Utc(2026, 3, 2, 9), Utc(2026, 3, 2, 10), ""), (plan.Upserts[0].StartMs, plan.Upserts[0].EndMs, plan.Upserts[0].RecurrenceUntil));
+
+        // The until is ISO whatever the culture's calendar.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { Assert.Equal("2026-03-05T08:59:00.000Z", CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Following).Upserts[0].RecurrenceUntil); }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    private static string OtherZone() => TimeZoneInfo.Local.Id == "Asia/Tokyo" ? "Europe/Lisbon" : "Asia/Tokyo";
+
+    [Fact]
+    public void OccurrencesAreInLocalTimeAndOldSeriesReachTheWindow()
+    {
+        var zoned = Event("Zoned", Utc(2026, 3, 2));
+        (zoned.Recurrence, zoned.Timezone) = ("daily", OtherZone());
+        var old = Event("Old", Utc(2024, 1, 1));
+        old.Recurrence = "daily";
+        var at = DateTimeOffset.FromUnixTimeMilliseconds(Utc(2026, 3, 5)).LocalDateTime;
+        var hits = CalOccurrences.Between([zoned, old], at.Date, at.Date.AddDays(1));
+        Assert.Equal(at, hits.Single(h => h.Event == zoned).Start);
+        Assert.Single(hits, h => h.Event == old);
+    }
+
+    [AvaloniaFact]
+    public async Task DeletingTheRestOfAMeetingSeriesKeepsItsMeeting()
+    {
+        var s = await TestNode.SignInAppAsync();
+        var series = Event("Review", Utc(2026, 3, 2));
+        (series.Recurrence, series.Timezone, series.Meeting) = ("daily", OtherZone(), new CalendarMeeting());
+        await s.ProvisionCalendarMeetingAsync(series, false);
+        var occurrence = DateTimeOffset.FromUnixTimeMilliseconds(Utc(2026, 3, 5)).LocalDateTime;
+        Window? dialog = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => dialog = w);
+        var delete = (Task)typeof(CalendarSpace).GetMethod("DeleteWithScopeAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(new CalendarSpace(), [series, occurrence])!;
+        while (dialog is null) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+        dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == "This and following").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await delete;
+        var kept = Assert.Single(s.Store.CalendarEvents);
+        Assert.Equal(Utc(2026, 3, 5) - 60_000, CalendarMath.RecurrenceUntilMs(kept));
+        Assert.Equal(HttpStatusCode.OK, (await Http.GetAsync(kept.Meeting!.JoinUrl)).StatusCode);
     }
 
     [AvaloniaFact]
