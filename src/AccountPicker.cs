@@ -36,9 +36,9 @@ public static class AccountPicker
     // selection by address where it still exists.
     public static void Fill(ComboBox box)
     {
-        // A selection the user made wins over the hub's active account; the hub's choice is used
-        // only when the box has nothing selected yet.
-        var previous = box.SelectedItem as string ?? State.Hub.Active?.Address;
+        // The hub's active account wins, as a selection the user made has already been made
+        // active; the box's own selection is used only when the hub has none.
+        var previous = State.Hub.Active?.Address ?? box.SelectedItem as string;
         box.Items.Clear();
         foreach (var c in State.Hub.Accounts) box.Items.Add(c.Address);
         if (!string.IsNullOrEmpty(previous))

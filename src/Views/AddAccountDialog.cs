@@ -22,6 +22,7 @@ public class AddAccountDialog : Window
         Foreground = Ui.Muted
     };
     private readonly TaskCompletionSource<bool> _done = new();
+    private bool _running;
 
     private AddAccountDialog()
     {
@@ -61,8 +62,8 @@ public class AddAccountDialog : Window
             Margin = new Avalonia.Thickness(24, 12, 24, 18)
         };
         // The task is discarded here; RunAsync catches its own exceptions and shows them in
-        // _error.
-        actions.Children.Add(Ui.AccentButton("Continue", () => { _ = RunAsync(); }));
+        // _error. A click while a run is still awaiting is ignored.
+        actions.Children.Add(Ui.AccentButton("Continue", () => { if (!_running) _ = RunAsync(); }));
         // Cancel resolves the result as false before closing, so the awaiter of Show sees no
         // account added.
         actions.Children.Add(Ui.TextButton("Cancel", () => { _done.TrySetResult(false); Close(); }, false));
@@ -73,8 +74,8 @@ public class AddAccountDialog : Window
 
     private void PaintFields()
     {
-        // Username applies to both create (0) and recover (1).
-        _username.IsVisible = _kind.SelectedIndex is 0 or 1;
+        // Username applies to create (0) only; recover finds the address from the words.
+        _username.IsVisible = _kind.SelectedIndex == 0;
         _displayName.IsVisible = _kind.SelectedIndex == 0;
         // Recovery words are entered only for recover. Create generates them itself.
         _words.IsVisible = _kind.SelectedIndex == 1;
@@ -88,6 +89,7 @@ public class AddAccountDialog : Window
     private async Task RunAsync()
     {
         _error.Text = "";
+        _running = true;
         try
         {
             switch (_kind.SelectedIndex)
@@ -121,12 +123,15 @@ public class AddAccountDialog : Window
         {
             _error.Text = ex.Message;
         }
+        finally { _running = false; }
     }
 
     public static Task<bool> Show(Window owner)
     {
         var window = new AddAccountDialog();
-        // ShowDialog is not awaited. Callers await _done, which only Continue or Cancel resolves.
+        // ShowDialog is not awaited. Callers await _done, which Continue or Cancel resolves, and
+        // any other close resolves as no account added.
+        window.Closed += (_, _) => window._done.TrySetResult(false);
         window.ShowDialog(owner);
         return window._done.Task;
     }

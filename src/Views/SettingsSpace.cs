@@ -15,6 +15,8 @@ public class SettingsSpace : UserControl, ISpace
     private MailSession? S => State.Hub.Active;
 
     private readonly StackPanel _cards = new() { Spacing = 20 };
+    /// <summary>The last alias action's message, shown in the alias card that Refresh rebuilds.</summary>
+    private (MailSession? Session, string Text) _aliasNotice;
     private readonly TextBlock _account = new()
     {
         FontSize = 12,
@@ -66,6 +68,7 @@ public class SettingsSpace : UserControl, ISpace
         var newAlias = new TextBox { Watermark = "local part", Width = 180 };
         var newAliasName = new TextBox { Watermark = "Outgoing display name", Width = 240 };
         var aliasStatus = StatusLine();
+        aliasStatus.Text = _aliasNotice.Session == s ? _aliasNotice.Text : "";
         var alias = Card("\uE8EC", "Aliases",
             Ui.MutedText("Extra From names on this mailbox. Same inbox. The live node still enforces RENTEMEX_ALIAS_MAX.", 12),
             aliasList,
@@ -74,7 +77,8 @@ public class SettingsSpace : UserControl, ISpace
                 try
                 {
                     await s.ClaimAliasAsync((newAlias.Text ?? "").Trim());
-                    aliasStatus.Text = "Alias claimed.";
+                    // Refresh rebuilds the cards, so the message is carried into the new card.
+                    _aliasNotice = (s, "Alias claimed.");
                     Refresh();
                 }
                 catch (Exception ex)
@@ -98,7 +102,7 @@ public class SettingsSpace : UserControl, ISpace
                     try
                     {
                         await s.ReleaseAliasAsync(addr);
-                        aliasStatus.Text = "Alias released.";
+                        _aliasNotice = (s, "Alias released.");
                         Refresh();
                     }
                     catch (Exception ex)
@@ -118,7 +122,7 @@ public class SettingsSpace : UserControl, ISpace
                 try
                 {
                     await s.SetAliasDisplayNameAsync(addr, newAliasName.Text ?? "");
-                    aliasStatus.Text = "Display name saved.";
+                    _aliasNotice = (s, "Display name saved.");
                     Refresh();
                 }
                 catch (Exception ex)
@@ -210,8 +214,8 @@ public class SettingsSpace : UserControl, ISpace
                         // Renders the bitmap off the UI thread. The await resumes on the UI thread
                         // before qrHost is touched.
                         var bmp = await System.Threading.Tasks.Task.Run(() => Qr.Render(url, 6));
-                        // Each click inserts another image at the top rather than replacing the
-                        // earlier one, so repeated clicks stack QR codes above the status line.
+                        // Each click replaces the earlier image at the top, above the status line.
+                        if (qrHost.Children[0] is Avalonia.Controls.Image) qrHost.Children.RemoveAt(0);
                         qrHost.Children.Insert(0, new Avalonia.Controls.Image
                         {
                             Width = 180,
@@ -279,7 +283,7 @@ public class SettingsSpace : UserControl, ISpace
         Refresh();
     }
 
-    private void CopyJoinLink()
+    private async void CopyJoinLink()
     {
         if (S is null)
         {
@@ -288,12 +292,12 @@ public class SettingsSpace : UserControl, ISpace
 
         try
         {
-            // The clipboard task is not awaited, so the empty catch only covers failures thrown
-            // synchronously. A failed copy shows nothing to the user.
-            Ui.Main?.Clipboard?.SetTextAsync(S.DeviceLinkUrl());
+            // The clipboard task is awaited, so a failed copy, like a failed link, is shown.
+            await (Ui.Main?.Clipboard?.SetTextAsync(S.DeviceLinkUrl()) ?? Task.CompletedTask);
         }
-        catch
+        catch (Exception ex)
         {
+            ContentDialog.Info("Copy join link", ex.Message);
         }
     }
 
@@ -339,9 +343,10 @@ public class SettingsSpace : UserControl, ISpace
 	                }
 
                 // Removes only the local account. The page then redraws against whichever session
-                // the hub makes active, if any.
+                // the hub makes active, if any, so the message goes to the window's footer, painted
+                // with the change the removal raised.
                 State.Hub.Remove(s.AccountId);
-                status.Text = "Removed from this PC. Recover on web if you want it back empty.";
+                State.StatusFooterMessage = "Removed from this PC. Recover on web if you want it back empty.";
                 Refresh();
             })),
             status);

@@ -1,8 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using RenteMex.Crypto;
+using RenteMex.Linux;
 using RenteMex.Linux.Views;
 using RenteMex.Session;
 using RenteMex.Vault;
@@ -110,5 +113,34 @@ public class AccountTests
         var offline = await Assert.ThrowsAsync<InvalidOperationException>(() => hub.AddHostedAsync("mail.example", "ada", TestNode.HostedPassword));
         Assert.Contains("cannot be reached", offline.Message);
         Assert.Empty(hub.Accounts);
+    }
+
+    [AvaloniaFact]
+    public async Task SettingsShowAClaimedAliasPickersFollowTheActiveAccountAndAClosedAddDialogAddsNone()
+    {
+        var first = await TestNode.SignInAppAsync();
+        var window = new MainWindow();
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        window.GetVisualDescendants().OfType<Button>().Single(b => b.Tag as string == "settings").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "local part").Text = "desk" + Guid.NewGuid().ToString("N")[..6];
+        window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Claim").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 200 && first.Store.Aliases.Count == 0; i++) { await Task.Delay(10); Dispatcher.UIThread.RunJobs(); }
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Alias claimed.");
+
+        // A picker filled again after the active account changed elsewhere keeps that account.
+        await State.Hub.AddHostedAsync("mail.example", "ada", TestNode.HostedPassword);
+        State.Hub.Active!.StopPump();
+        var picker = AccountPicker.Create();
+        State.Hub.Select(first.AccountId);
+        AccountPicker.Fill(picker);
+        Assert.Equal((first.Address, first.Address), (State.Hub.Active.Address, picker.SelectedItem as string));
+
+        var added = AddAccountDialog.Show(window);
+        window.OwnedWindows.OfType<AddAccountDialog>().Single().Close();
+        Assert.False(await added.WaitAsync(TimeSpan.FromSeconds(5)));
+        window.Close();
     }
 }
