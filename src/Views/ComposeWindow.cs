@@ -14,7 +14,7 @@ public class ComposeWindow : Window
 {
     readonly MailSession _s;
     readonly string _threadId;
-    readonly string _replaceDraftId;
+    string _replaceDraftId;
     readonly ComboBox _fontBox = new() { Width = 128, MinHeight = 28, FontSize = 12 };
     readonly ComboBox _fontSizeBox = new() { Width = 56, MinHeight = 28, FontSize = 12 };
     readonly TextBox _to = new() { BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = Ui.Green,
@@ -35,12 +35,13 @@ public class ComposeWindow : Window
     List<MailAttachment> _attachments = new();
     long _sendAt;
 
-    public ComposeWindow(MailSession session, string mode, string to = "", MailDraft? draft = null)
+    public ComposeWindow(MailSession session, string mode, string to = "", MailDraft? draft = null, string threadId = "")
     {
         _s = session;
         // These stay empty strings rather than null for a fresh message, so later Length checks
-        // and the send call need no null handling.
-        _threadId = draft?.ThreadId ?? "";
+        // and the send call need no null handling. A reply or forward without a draft names its
+        // thread.
+        _threadId = draft?.ThreadId ?? threadId;
         _replaceDraftId = draft?.Id ?? "";
         Title = "Untitled - Message";
         Width = 720; Height = 560; WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -92,7 +93,7 @@ public class ComposeWindow : Window
         toolbar.Children.Add(ToolIcon("\uE74E", "Save draft (Ctrl+S)", onClick: OnSaveDraft));
         toolbar.Children.Add(ToolIcon("\uE916", "Send later", onClick: OnSchedule));
         // High importance is toggled locally and reported in the status line.
-        toolbar.Children.Add(ToolIcon("\uE814", "High importance", onClick: () => { _highImportance = !_highImportance; _status.Text = _highImportance ? "Marked high importance." : ""; }, color: Ui.Danger));
+        toolbar.Children.Add(ToolIcon("\uE814", "High importance", onClick: () => { _highImportance = !_highImportance; _status.Foreground = Ui.Danger; _status.Text = _highImportance ? "Marked high importance." : ""; }, color: Ui.Danger));
         toolbar.Children.Add(_attachLabel);
         toolbar.Children.Add(_status);
 
@@ -217,10 +218,10 @@ public class ComposeWindow : Window
     /// </summary>
     void WrapSelection(string open, string close)
     {
-        var start = _body.SelectionStart;
-        // Clamping end to at least start keeps the slices valid when the caret sits before the
-        // anchor.
-        var end = Math.Max(start, _body.SelectionEnd);
+        // A selection made right to left has its caret (SelectionEnd) before its anchor, so the
+        // smaller of the two is the start.
+        var start = Math.Min(_body.SelectionStart, _body.SelectionEnd);
+        var end = Math.Max(_body.SelectionStart, _body.SelectionEnd);
         var text = _body.Text ?? "";
         if (end > start)
         {
@@ -272,7 +273,7 @@ public class ComposeWindow : Window
         {
             PickFileAsync();
         }
-        catch (Exception e) { _status.Text = e.Message; }
+        catch (Exception e) { _status.Foreground = Ui.Danger; _status.Text = e.Message; }
     }
 
     async void PickFileAsync()
@@ -285,7 +286,7 @@ public class ComposeWindow : Window
             _attachments.Add(MailSession.AttachmentFromFile(path));
             _attachLabel.Text = string.Join(", ", _attachments.Select(a => a.Name));
         }
-        catch (Exception e) { _status.Text = e.Message; }
+        catch (Exception e) { _status.Foreground = Ui.Danger; _status.Text = e.Message; }
     }
 
     async void OnSchedule()
@@ -294,11 +295,12 @@ public class ComposeWindow : Window
         var box = new TextBox { Watermark = "Send at (YYYY-MM-DD HH:mm)", Text = DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm") };
         var dlg = new ContentDialog("Send later", box, "Schedule", null, "Cancel");
         if (await dlg.ShowAsync(this) != ContentDialogResult.Primary) return;
-        if (!DateTime.TryParse(box.Text, out var at)) { _status.Text = "Could not read that date."; return; }
+        if (!DateTime.TryParse(box.Text, out var at)) { _status.Foreground = Ui.Danger; _status.Text = "Could not read that date."; return; }
         // The entered time is read as local time and stored as Unix milliseconds. A value of zero,
-        // the default, means immediate sending in SendAsync.
+        // the default, means immediate sending in SendAsync, so it is reset when this send fails.
         _sendAt = new DateTimeOffset(at).ToUnixTimeMilliseconds();
         await SendAsync();
+        _sendAt = 0;
     }
 
     void OnSaveDraft()
@@ -307,12 +309,13 @@ public class ComposeWindow : Window
         // HtmlText.DecodeAndStrip comes back as plain text.
         var html = "<p>" + HtmlEscape(_body.Text ?? "") + "</p>";
         // Saving again from an opened draft reuses its id, so the stored draft is replaced rather
-        // than duplicated. A new draft gets "dft_" plus the first 16 hex digits of a new GUID.
-        _s.SaveDraft(new MailDraft { Id = _replaceDraftId.Length > 0 ? _replaceDraftId : "dft_" + Guid.NewGuid().ToString("N")[..16],
+        // than duplicated. A new draft gets "dft_" plus the first 16 hex digits of a new GUID,
+        // kept for the next save and for the send that replaces it.
+        if (_replaceDraftId.Length == 0) _replaceDraftId = "dft_" + Guid.NewGuid().ToString("N")[..16];
+        _s.SaveDraft(new MailDraft { Id = _replaceDraftId,
             From = FromAddress(), To = _to.Text ?? "", Cc = _cc.Text ?? "", Subject = _subject.Text ?? "", Html = html,
             ThreadId = _threadId, UpdatedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
         _status.Foreground = Ui.Muted; _status.Text = "Draft saved.";
-        _status.Foreground = Ui.Danger;
     }
 
     /// <summary>
@@ -325,15 +328,14 @@ public class ComposeWindow : Window
     {
         try
         {
-            // The Bcc list passed is always empty, and attachments are passed as null when none
-            // were added.
-            await _s.SendAsync(FromAddress(), SplitAddresses(_to.Text), SplitAddresses(_cc.Text), [], _subject.Text ?? "", "<p>" + HtmlEscape(_body.Text ?? "") + "</p>",
+            // Attachments are passed as null when none were added.
+            await _s.SendAsync(FromAddress(), SplitAddresses(_to.Text), SplitAddresses(_cc.Text), SplitAddresses(_bcc.Text), _subject.Text ?? "", "<p>" + HtmlEscape(_body.Text ?? "") + "</p>",
                 threadId: _threadId, replaceDraftId: _replaceDraftId, sendAt: _sendAt, attachments: _attachments.Count > 0 ? _attachments : null);
             // The window closes only after the send call completes without throwing. Any exception
             // leaves the window open and shows its message.
             Close();
         }
-        catch (Exception e) { _status.Text = e.Message; }
+        catch (Exception e) { _status.Foreground = Ui.Danger; _status.Text = e.Message; }
     }
 
     static void Info(string msg) => _ = ContentDialog.Info("RenteMex", msg);

@@ -199,6 +199,36 @@ public sealed class MailTests
     }
 
     [AvaloniaFact]
+    public async Task The_compose_window_names_the_replied_subject_keeps_one_draft_bolds_a_backwards_selection_and_sends_bcc()
+    {
+        var (a, b) = await TwoMailboxesAsync();
+        var thread = Seed(a, "Lunch");
+        T Field<T>(ComposeWindow w, string name) => (T)typeof(ComposeWindow).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w)!;
+        Assert.Equal("Re: Lunch", Field<TextBox>(new ComposeWindow(a, "reply", "news@mail.example", threadId: thread), "_subject").Text);
+
+        var w = new ComposeWindow(a, "new");
+        w.Show();
+        Field<TextBox>(w, "_to").Text = "cy@x.example";
+        Field<TextBox>(w, "_bcc").Text = b.Address;
+        Field<TextBox>(w, "_subject").Text = "Plan";
+        var body = Field<TextBox>(w, "_body");
+        body.Text = "hello world";
+        (body.SelectionStart, body.SelectionEnd) = (11, 6);
+        w.KeyPress(Key.B, RawInputModifiers.Control, PhysicalKey.B, "b");
+        Assert.Equal("hello **world**", body.Text);
+        w.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        w.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        Assert.Single(a.VisibleDrafts);
+
+        await (Task)typeof(ComposeWindow).GetMethod("SendAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(w, [])!;
+        Assert.Empty(a.VisibleDrafts);
+        a.Store.Messages.Last().SendAt = 0;
+        await a.CatchUpAsync();
+        await b.CatchUpAsync();
+        Assert.Equal("Plan", Assert.Single(b.VisibleConversations).Subject);
+    }
+
+    [AvaloniaFact]
     public async Task Labels_are_created_applied_renamed_and_removed()
     {
         var a = await TestNode.NewMailboxAsync();
