@@ -181,12 +181,12 @@ public class EventWindow : Window
         var addButton = Ui.TextButton("Add", null);
         addButton.Click += (_, _) =>
         {
-            // Addresses are trimmed and lower-cased, so duplicates are found by exact comparison
-            // and adding the same address again only clears the box.
+            // Addresses are trimmed and lower-cased; duplicates are found ignoring case, as stored
+            // attendees may carry capitals, and adding the same address again only clears the box.
             string email = (_attendeeAdd.Text ?? "").Trim().ToLowerInvariant();
             if (email.Length == 0 || !email.Contains('@')) return;
-            // A duplicate address is not added again; the box is simply cleared.
-            if (attendees.Any(a => a.Email == email)) { _attendeeAdd.Text = ""; return; }
+            // A duplicate address, in any case, is not added again; the box is simply cleared.
+            if (attendees.Any(a => a.Email.Equals(email, StringComparison.OrdinalIgnoreCase))) { _attendeeAdd.Text = ""; return; }
             attendees.Add(new CalendarAttendee { Email = email, Status = "needs-action", Role = "required" });
             RefreshAttendees(attendees);
             _attendeeAdd.Text = "";
