@@ -76,7 +76,8 @@ public static class CalSeriesScope
                 exception.RecurrenceUntil = "";
                 exception.CreatedAt = Now();
                 exception.UpdatedAt = exception.CreatedAt;
-                return new ScopePlan(new List<CalType> { truncated, exception }, new List<string>());
+                // After a later occurrence, the occurrences after it go on as a series of their own.
+                return new ScopePlan(new List<CalType> { truncated, exception }.Concat(occurrenceStartMs > seriesStart ? Tail(series, occurrenceStartMs) : new()).ToList(), new List<string>());
             }
             default:
             {
@@ -120,15 +121,18 @@ public static class CalSeriesScope
                 // The cut is 1 ms before the occurrence and never later than the existing until.
                 // An occurrence at 10:00:00.000 gives an until of 09:59:59.999.
                 long truncateAt = Math.Min(until, occurrenceStartMs - 1);
-                // A cut before the series start means nothing would remain, so the whole series is
-                // deleted.
+                // A cut before the series start leaves nothing before the occurrence, so the series
+                // starts one step later; with no occurrence left the whole series is deleted.
                 if (truncateAt < series.StartMs)
-                    return new ScopePlan(new List<CalType>(), new List<string> { series.Id });
+                    return After(series, occurrenceStartMs) is { } rest
+                        ? new ScopePlan(new List<CalType> { rest }, new List<string>())
+                        : new ScopePlan(new List<CalType>(), new List<string> { series.Id });
                 var truncated = Clone(series);
                 truncated.RecurrenceUntil = UntilIso(truncateAt);
                 truncated.Sequence += 1;
                 truncated.UpdatedAt = Now();
-                return new ScopePlan(new List<CalType> { truncated }, new List<string>());
+                // The occurrences after the deleted one go on as a series of their own.
+                return new ScopePlan(new List<CalType> { truncated }.Concat(Tail(series, occurrenceStartMs)).ToList(), new List<string>());
             }
             default:
             {
@@ -164,6 +168,32 @@ public static class CalSeriesScope
     {
         var wall = CalendarMath.WallTime(unixMs, series.Timezone);
         return CalendarMath.WallTimeToUtcMs(CalOccurrences.Add(wall, series.Recurrence), series.Timezone);
+    }
+
+    /// <summary>
+    /// The series from the occurrence after the one at <paramref name="occurrenceStartMs"/> on: a
+    /// copy one step later with the same until, or null when no occurrence is left.
+    /// </summary>
+    private static CalType? After(CalType series, long occurrenceStartMs)
+    {
+        var rest = Clone(series);
+        (rest.StartMs, rest.EndMs) = (NextMs(series, occurrenceStartMs), NextMs(series, occurrenceStartMs + series.EndMs - series.StartMs));
+        rest.Sequence += 1;
+        rest.UpdatedAt = Now();
+        return rest.StartMs <= (CalendarMath.RecurrenceUntilMs(series) ?? long.MaxValue) ? rest : null;
+    }
+
+    /// <summary>
+    /// <see cref="After"/> as a series of its own: a fresh id, linked to the source event as the
+    /// "following" branch is. Empty when no occurrence is left.
+    /// </summary>
+    private static List<CalType> Tail(CalType series, long occurrenceStartMs)
+    {
+        if (After(series, occurrenceStartMs) is not { } tail) return new List<CalType>();
+        tail.Id = NewId();
+        tail.SourceEventId = series.SourceEventId + "-tail";
+        tail.CreatedAt = tail.UpdatedAt;
+        return new List<CalType> { tail };
     }
 
     private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

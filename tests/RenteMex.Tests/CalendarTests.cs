@@ -179,6 +179,7 @@ public sealed class CalendarTests
         Assert.Equal("2026-03-05T08:59:00.000Z", plan.Upserts[0].RecurrenceUntil);
         Assert.Equal(("none", "Daily, moved"), (plan.Upserts[1].Recurrence, plan.Upserts[1].Title));
         Assert.NotEqual(series.Id, plan.Upserts[1].Id);
+        Assert.Equal((Utc(2026, 3, 6, 9), "Daily"), (plan.Upserts[2].StartMs, plan.Upserts[2].Title));
 
         plan = CalSeriesScope.ApplyEdit(series, edited, occurrence, CalSeriesScope.Following);
         Assert.Equal("2026-03-05T08:59:00.000Z", plan.Upserts[0].RecurrenceUntil);
@@ -186,14 +187,18 @@ public sealed class CalendarTests
 
         Assert.Same(edited, Assert.Single(CalSeriesScope.ApplyEdit(series, edited, occurrence, CalSeriesScope.Series).Upserts));
 
+        // "This event" keeps the occurrences after it as a series of their own.
         plan = CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.This);
-        Assert.Equal(occurrence - 1, CalendarMath.RecurrenceUntilMs(Assert.Single(plan.Upserts)));
+        Assert.Equal(occurrence - 1, CalendarMath.RecurrenceUntilMs(plan.Upserts[0]));
+        Assert.Equal((Utc(2026, 3, 6, 9), Utc(2026, 3, 6, 10), "daily", ""), (plan.Upserts[1].StartMs, plan.Upserts[1].EndMs, plan.Upserts[1].Recurrence, plan.Upserts[1].RecurrenceUntil));
+        Assert.NotEqual(series.Id, plan.Upserts[1].Id);
         plan = CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Following);
         Assert.Equal("2026-03-05T08:59:00.000Z", Assert.Single(plan.Upserts).RecurrenceUntil);
         Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Series).Deletes));
-        Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, series.StartMs, CalSeriesScope.This).Deletes));
 
         // From the first occurrence: "following" deletes the series, "this" starts it a day later.
+        plan = CalSeriesScope.ApplyDelete(series, series.StartMs, CalSeriesScope.This);
+        Assert.Equal((series.Id, Utc(2026, 3, 2, 9), 0), (Assert.Single(plan.Upserts).Id, plan.Upserts[0].StartMs, plan.Deletes.Count));
         plan = CalSeriesScope.ApplyDelete(series, series.StartMs, CalSeriesScope.Following);
         Assert.Equal((0, series.Id), (plan.Upserts.Count, Assert.Single(plan.Deletes)));
         plan = CalSeriesScope.ApplyEdit(series, edited, series.StartMs, CalSeriesScope.This);
