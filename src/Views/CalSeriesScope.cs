@@ -69,9 +69,11 @@ public static class CalSeriesScope
                 truncated.UpdatedAt = Now();
 
                 var exception = Clone(edited);
-                // The edited occurrence becomes its own non-repeating event under a fresh id, so
-                // it never shares an id with the series.
+                // The edited occurrence becomes its own non-repeating event under a fresh id and a
+                // source id of its own, as a new event gets, so it never shares either with the
+                // series (attendees' copies are matched by the source id).
                 exception.Id = NewId();
+                exception.SourceEventId = exception.Id + "@seltania.com";
                 exception.Recurrence = "none";
                 exception.RecurrenceUntil = "";
                 exception.CreatedAt = Now();

@@ -179,6 +179,7 @@ public sealed class CalendarTests
         Assert.Equal("2026-03-05T08:59:00.000Z", plan.Upserts[0].RecurrenceUntil);
         Assert.Equal(("none", "Daily, moved"), (plan.Upserts[1].Recurrence, plan.Upserts[1].Title));
         Assert.NotEqual(series.Id, plan.Upserts[1].Id);
+        Assert.NotEqual(series.SourceEventId, plan.Upserts[1].SourceEventId);
         Assert.Equal((Utc(2026, 3, 6, 9), "Daily"), (plan.Upserts[2].StartMs, plan.Upserts[2].Title));
 
         plan = CalSeriesScope.ApplyEdit(series, edited, occurrence, CalSeriesScope.Following);
