@@ -23,7 +23,7 @@ public class CalendarSpace : UserControl, ISpace
     private DateTime _selected = DateTime.Today;
     private string _view = "month";       // month | workweek | week | day | agenda
 
-    private readonly ComboBox _noop;
+    private readonly ComboBox _accountPicker = AccountPicker.Create();
     private readonly TextBlock _title = new TextBlock { FontSize = 20, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 12, 0), Foreground = Ui.Solid("#1A1A1A") };
     private readonly Dictionary<string, Button> _viewBtns = new();
     private readonly Grid _mainGrid = new();
@@ -58,7 +58,7 @@ public class CalendarSpace : UserControl, ISpace
         var topBar = new Border { Background = Ui.White, BorderBrush = Ui.Border, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(12, 8) };
         var tb = new Grid();
         var tbLeft = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-        tbLeft.Children.Add(AccountPicker.Create());
+        tbLeft.Children.Add(_accountPicker);
         tbLeft.Children.Add(Ui.TextButton("Today", () => { _anchor = DateTime.Today; _selected = DateTime.Today; Rebuild(); }));
         tbLeft.Children.Add(MakeNav("\uE76B", "Previous", -1));
         tbLeft.Children.Add(MakeNav("\uE76C", "Next", +1));
@@ -164,6 +164,9 @@ public class CalendarSpace : UserControl, ISpace
     private void Rebuild()
     {
         var s = S;
+        // The toolbar is built once, so its picker is filled again to follow an account switched
+        // elsewhere.
+        AccountPicker.Fill(_accountPicker);
         _title.Text = Cal.PeriodTitle(_anchor, _view);
         // The side panel title follows the view: a date range for hour views and the selected day
         // for month view.

@@ -130,13 +130,13 @@ public class AccountTests
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Alias claimed.");
 
-        // A picker filled again after the active account changed elsewhere keeps that account.
+        // The calendar's picker follows an account switched elsewhere, and keeps it.
         await State.Hub.AddHostedAsync("mail.example", "ada", TestNode.HostedPassword);
         State.Hub.Active!.StopPump();
-        var picker = AccountPicker.Create();
+        var calendar = new CalendarSpace();
         State.Hub.Select(first.AccountId);
-        AccountPicker.Fill(picker);
-        Assert.Equal((first.Address, first.Address), (State.Hub.Active.Address, picker.SelectedItem as string));
+        calendar.Refresh();
+        Assert.Equal((first.Address, first.Address), (State.Hub.Active.Address, calendar.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedItem as string));
 
         var added = AddAccountDialog.Show(window);
         window.OwnedWindows.OfType<AddAccountDialog>().Single().Close();
