@@ -186,14 +186,14 @@ public static class CalSeriesScope
     }
 
     /// <summary>
-    /// <see cref="After"/> as a series of its own: a fresh id, linked to the source event as the
-    /// "following" branch is. Empty when no occurrence is left.
+    /// <see cref="After"/> as a series of its own: a fresh id and source id, as a new event gets,
+    /// so each piece reaches attendees as an event of its own. Empty when no occurrence is left.
     /// </summary>
     private static List<CalType> Tail(CalType series, long occurrenceStartMs)
     {
         if (After(series, occurrenceStartMs) is not { } tail) return new List<CalType>();
         tail.Id = NewId();
-        tail.SourceEventId = series.SourceEventId + "-tail";
+        tail.SourceEventId = tail.Id + "@seltania.com";
         tail.CreatedAt = tail.UpdatedAt;
         return new List<CalType> { tail };
     }

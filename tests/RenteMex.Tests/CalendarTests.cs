@@ -193,6 +193,7 @@ public sealed class CalendarTests
         Assert.Equal(occurrence - 1, CalendarMath.RecurrenceUntilMs(plan.Upserts[0]));
         Assert.Equal((Utc(2026, 3, 6, 9), Utc(2026, 3, 6, 10), "daily", ""), (plan.Upserts[1].StartMs, plan.Upserts[1].EndMs, plan.Upserts[1].Recurrence, plan.Upserts[1].RecurrenceUntil));
         Assert.NotEqual(series.Id, plan.Upserts[1].Id);
+        Assert.NotEqual(series.SourceEventId, plan.Upserts[1].SourceEventId);
         plan = CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Following);
         Assert.Equal("2026-03-05T08:59:00.000Z", Assert.Single(plan.Upserts).RecurrenceUntil);
         Assert.Equal(series.Id, Assert.Single(CalSeriesScope.ApplyDelete(series, occurrence, CalSeriesScope.Series).Deletes));
